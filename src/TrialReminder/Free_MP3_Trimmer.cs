@@ -78,41 +78,41 @@ namespace Conversion
 		{
 		}
 
-		internal static System.Type MixerControlType = typeof(k.AcmInterop.MIXERCONTROL);
+		internal static System.Type MixerControlType = typeof(Dalretro.Audio.AcmInterop.MIXERCONTROL);
 
-		internal static int MixerControlSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERCONTROL));
+		internal static int MixerControlSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERCONTROL));
 
-		internal static int MixerLineControlsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERLINECONTROLS));
+		internal static int MixerLineControlsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERLINECONTROLS));
 
-		internal static int MixerLineSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERLINE));
+		internal static int MixerLineSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERLINE));
 
-		internal static int MixerCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERCAPS));
+		internal static int MixerCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERCAPS));
 
-		internal static int MixerControlDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERCONTROLDETAILS));
+		internal static int MixerControlDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERCONTROLDETAILS));
 
-		internal static int MixerControlDetailsSignedSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERCONTROLDETAILS_SIGNED));
+		internal static int MixerControlDetailsSignedSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERCONTROLDETAILS_SIGNED));
 
-		internal static System.Type MixerListTextType = typeof(k.AcmInterop.MIXERCONTROLDETAILS_LISTTEXT);
+		internal static System.Type MixerListTextType = typeof(Dalretro.Audio.AcmInterop.MIXERCONTROLDETAILS_LISTTEXT);
 
-		internal static int MixerListTextSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MIXERCONTROLDETAILS_LISTTEXT));
+		internal static int MixerListTextSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MIXERCONTROLDETAILS_LISTTEXT));
 
-		internal static int AcmFormatChooseSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.AcmFormatChoose));
+		internal static int AcmFormatChooseSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.AcmFormatChoose));
 
-		internal static int AcmStreamHeaderSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.AcmStreamHeader));
+		internal static int AcmStreamHeaderSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.AcmStreamHeader));
 
-		internal static int WaveInCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.WaveInCaps));
+		internal static int WaveInCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.WaveInCaps));
 
-		internal static int WaveOutCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.WaveOutCaps));
+		internal static int WaveOutCapsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.WaveOutCaps));
 
 		internal static int DefaultBufferSize = 4000;
 
-		internal static System.Type WaveFormatExType = typeof(k.AcmInterop.WaveFormatEx);
+		internal static System.Type WaveFormatExType = typeof(Dalretro.Audio.AcmInterop.WaveFormatEx);
 
-		internal static System.Type WaveHdrType = typeof(k.AcmInterop.WaveHdr);
+		internal static System.Type WaveHdrType = typeof(Dalretro.Audio.AcmInterop.WaveHdr);
 
-		internal static int WaveHdrSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.WaveHdr));
+		internal static int WaveHdrSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.WaveHdr));
 
-		internal static int MmTimeSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.MmTime));
+		internal static int MmTimeSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.MmTime));
 
 		internal static System.Type FormatTagDetailsType = typeof(Dalretro.Audio.FormatTagDetails);
 
@@ -120,11 +120,11 @@ namespace Conversion
 
 		internal static System.Type DriverDetailsType = typeof(Dalretro.Audio.DriverDetails);
 
-		internal static int AcmFormatTagDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.AcmFormatTagDetails));
+		internal static int AcmFormatTagDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.AcmFormatTagDetails));
 
-		internal static int AcmFormatDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.AcmFormatDetails));
+		internal static int AcmFormatDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.AcmFormatDetails));
 
-		internal static int AcmDriverDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(k.AcmInterop.AcmDriverDetails));
+		internal static int AcmDriverDetailsSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Dalretro.Audio.AcmInterop.AcmDriverDetails));
 
 		internal static int InitialSize = CalculateInitialSize();
 
@@ -178,12 +178,55 @@ namespace WaveInMessages
 
 		private System.EventHandler openHandler;
 		private System.EventHandler closeHandler;
-		private k.AcmInterop.HeaderEventHandler dataHandler;
+		private Dalretro.Audio.AcmInterop.HeaderEventHandler dataHandler;
 
 		internal WaveInWindow()
 		{
 			System.Windows.Forms.CreateParams e = new System.Windows.Forms.CreateParams();
+			e.Caption = string.Empty;
 			CreateHandle(e);
+		}
+
+		public event System.EventHandler Open
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			add
+			{
+				this.openHandler += value;
+			}
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			remove
+			{
+				this.openHandler -= value;
+			}
+		}
+
+		public event System.EventHandler Close
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			add
+			{
+				this.closeHandler += value;
+			}
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			remove
+			{
+				this.closeHandler -= value;
+			}
+		}
+
+		public event Dalretro.Audio.AcmInterop.HeaderEventHandler Data
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			add
+			{
+				this.dataHandler += value;
+			}
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			remove
+			{
+				this.dataHandler -= value;
+			}
 		}
 
 		protected virtual void OnOpen()
@@ -340,11 +383,12 @@ namespace WaveOutMessages
 
 		private System.EventHandler openedHandler;
 		private System.EventHandler closedHandler;
-		private k.AcmInterop.HeaderEventHandler bufferDoneHandler;
+		private Dalretro.Audio.AcmInterop.HeaderEventHandler bufferDoneHandler;
 
 		internal WaveOutWindow()
 		{
 			System.Windows.Forms.CreateParams e = new System.Windows.Forms.CreateParams();
+			e.Caption = string.Empty;
 			CreateHandle(e);
 		}
 
@@ -362,7 +406,21 @@ namespace WaveOutMessages
 			}
 		}
 
-		public event k.AcmInterop.HeaderEventHandler BufferDone
+		public event System.EventHandler Closed
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			add
+			{
+				this.closedHandler += value;
+			}
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			remove
+			{
+				this.closedHandler -= value;
+			}
+		}
+
+		public event Dalretro.Audio.AcmInterop.HeaderEventHandler BufferDone
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
@@ -445,7 +503,7 @@ namespace Dalretro.Audio
 	public class AcmConverter
 	{
 		private System.IntPtr streamHandle = System.IntPtr.Zero;
-		private k.AcmInterop.AcmStreamHeader streamHeader;
+		private Dalretro.Audio.AcmInterop.AcmStreamHeader streamHeader;
 		private int bufferSize = -1;
 
 		public AcmConverter(System.IntPtr oldFormat, System.IntPtr newFormat, bool fastConversion)
@@ -453,13 +511,13 @@ namespace Dalretro.Audio
 			int num = fastConversion ? 0 : 4;
 			System.IntPtr acmDriver = System.IntPtr.Zero;
 			int reserved = 0;
-			Conversion.ConversionConstants.ThrowIfError(k.AcmInterop.acmStreamOpen(ref this.streamHandle, reserved, oldFormat, newFormat, acmDriver, null, System.IntPtr.Zero, num), "It is not succeeded to open the stream of conversion of data");
+			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamOpen(ref this.streamHandle, reserved, oldFormat, newFormat, acmDriver, null, System.IntPtr.Zero, num), "It is not succeeded to open the stream of conversion of data");
 		}
 
 		private void AllocateBuffers(int maxSourceSize)
 		{
 			int num = 0;
-			k.AcmInterop.acmStreamSize(this.streamHandle, maxSourceSize, ref num, 0);
+			Dalretro.Audio.AcmInterop.acmStreamSize(this.streamHandle, maxSourceSize, ref num, 0);
 			System.IntPtr src = System.Runtime.InteropServices.Marshal.AllocHGlobal(maxSourceSize);
 			this.FreeBuffers();
 			this.PrepareHeader(maxSourceSize, num, src);
@@ -478,11 +536,11 @@ namespace Dalretro.Audio
 
 		public byte[] Convert(byte[] data)
 		{
-			c.AcmStreamConvertFlag convertFlags = 0;
+			Dalretro.Audio.AcmInterop.AcmStreamConvertFlag convertFlags = 0;
 			return this.ConvertData(data, convertFlags);
 		}
 
-		private byte[] ConvertData(byte[] data, c.AcmStreamConvertFlag flags)
+		private byte[] ConvertData(byte[] data, Dalretro.Audio.AcmInterop.AcmStreamConvertFlag flags)
 		{
 			bool flag = data.Length > this.bufferSize;
 			if (flag)
@@ -495,7 +553,7 @@ namespace Dalretro.Audio
 			{
 				System.Runtime.InteropServices.Marshal.Copy(data, 0, this.streamHeader.pbSrc, data.Length);
 				this.streamHeader.cbSrcLength = data.Length;
-				Conversion.ConversionConstants.ThrowIfError(k.AcmInterop.acmStreamConvert(this.streamHandle, ref this.streamHeader, (int)flags), StringDecoder.Decode(string.Empty));
+				Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamConvert(this.streamHandle, ref this.streamHeader, (int)flags), StringDecoder.Decode(string.Empty));
 				flag = ((this.streamHeader.fdwStatus & 0x10000) == 0x10000);
 				if (!flag)
 				{
@@ -514,19 +572,19 @@ namespace Dalretro.Audio
 		private void PrepareHeader(int SourceSize, int DestSize, System.IntPtr src)
 		{
 			this.FreeBuffers();
-			this.streamHeader = default(k.AcmInterop.AcmStreamHeader);
+			this.streamHeader = default(Dalretro.Audio.AcmInterop.AcmStreamHeader);
 			this.streamHeader.cbStruct = Conversion.ConversionConstants.AcmStreamHeaderSize;
 			this.streamHeader.pbSrc = src;
 			this.streamHeader.cbSrcLength = SourceSize;
 			System.IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(DestSize);
 			this.streamHeader.pbDst = intPtr;
 			this.streamHeader.cbDstLength = DestSize;
-			Conversion.ConversionConstants.ThrowIfError(k.AcmInterop.acmStreamPrepareHeader(this.streamHandle, ref this.streamHeader, 0), StringDecoder.Decode(string.Empty));
+			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamPrepareHeader(this.streamHandle, ref this.streamHeader, 0), StringDecoder.Decode(string.Empty));
 		}
 
 		public void Close()
 		{
-			k.AcmInterop.acmStreamClose(this.streamHandle, 0);
+			Dalretro.Audio.AcmInterop.acmStreamClose(this.streamHandle, 0);
 		}
 
 	}//class AcmConverter

@@ -96,7 +96,7 @@ namespace Dalretro.Audio
 		/// <returns></returns>
 		public int Open()
 		{
-			int err = k.AcmInterop.ik(StringDecoder.Decode(""), null, 0, 0);
+			int err = AcmInterop.mciSendString(StringDecoder.Decode(""), null, 0, 0);
 
 			return err;
 		}
@@ -120,7 +120,7 @@ namespace Dalretro.Audio
 			string setAdvanced = string.Format(StringDecoder.Decode(""), 
 				nChannels, nSamplesPerSec, nAvgBytesPerSec, nBlockAlign, nBitsPerSample);
 
-			int err = k.AcmInterop.ik(setAdvanced, null, 0, 0);
+			int err = AcmInterop.mciSendString(setAdvanced, null, 0, 0);
 
 			return err;
 		}
@@ -137,7 +137,7 @@ namespace Dalretro.Audio
 		/// <returns></returns>
 		public int Record()
 		{
-			int err = k.AcmInterop.ik(Dalretro.Audio.AudioCompressionManager.RecordCommand, null, 0, 0);
+			int err = AcmInterop.mciSendString(Dalretro.Audio.AudioCompressionManager.RecordCommand, null, 0, 0);
 
 			return err;
 		}
@@ -148,7 +148,7 @@ namespace Dalretro.Audio
 		/// <returns></returns>
 		public int Stop()
 		{
-			int err = k.AcmInterop.ik(Dalretro.Audio.AudioCompressionManager.StopWavCommand, null, 0, 0);
+			int err = AcmInterop.mciSendString(Dalretro.Audio.AudioCompressionManager.StopWavCommand, null, 0, 0);
 
 			return err;
 		}
@@ -177,7 +177,7 @@ namespace Dalretro.Audio
 		/// <returns></returns>
 		public int Save(string fileName)
 		{
-			int err = k.AcmInterop.ik(StringDecoder.Decode("") + fileName + 
+			int err = AcmInterop.mciSendString(StringDecoder.Decode("") + fileName + 
 					StringDecoder.Decode(""), null, 0, 0);
 
 			return err;
@@ -189,7 +189,7 @@ namespace Dalretro.Audio
 		/// <returns></returns>
 		public int Close()
 		{
-			int err = k.AcmInterop.ik (Dalretro.Audio.AudioCompressionManager.CloseWavCommand, null, 0, 0);
+			int err = AcmInterop.mciSendString(Dalretro.Audio.AudioCompressionManager.CloseWavCommand, null, 0, 0);
 			return err;
 		}
 
@@ -217,7 +217,7 @@ namespace Dalretro.Audio
 			{
 				int nLen = 128;
 				StringBuilder returnedString = new StringBuilder(nLen);
-				k.AcmInterop.ik(AudioCompressionManager.WavStatusCommand, returnedString, nLen, 0);
+				AcmInterop.mciSendString(AudioCompressionManager.WavStatusCommand, returnedString, nLen, 0);
 				return returnedString.ToString();
 			}
 		}
@@ -234,7 +234,7 @@ namespace Dalretro.Audio
 		{
 			int nBuffer = 256;
 			StringBuilder returnedString = new StringBuilder(nBuffer);
-			k.AcmInterop.akf(err, returnedString, nBuffer);
+			AcmInterop.mciGetErrorString(err, returnedString, nBuffer);
 			return returnedString.ToString();
 		}
 

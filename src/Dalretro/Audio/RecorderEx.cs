@@ -33,13 +33,13 @@ namespace Dalretro.Audio
 		private bool noWindow;
 
 		private GCHandle hBuffer1;
-		private k.AcmInterop.WaveHdr pHdr1 = new k.AcmInterop.WaveHdr();
+		private AcmInterop.WaveHdr pHdr1 = new AcmInterop.WaveHdr();
 
 		private GCHandle hBuffer2;
-		private k.AcmInterop.WaveHdr pHdr2 = new k.AcmInterop.WaveHdr();
+		private AcmInterop.WaveHdr pHdr2 = new AcmInterop.WaveHdr();
 
 		private GCHandle hBuffer3;
-		private k.AcmInterop.WaveHdr pHdr3 = new k.AcmInterop.WaveHdr();
+		private AcmInterop.WaveHdr pHdr3 = new AcmInterop.WaveHdr();
 
 		private int buffersize;
 
@@ -64,7 +64,7 @@ namespace Dalretro.Audio
 		private EventHandler closeHandler;
 		private DataEventHandler dataHandler;
 
-		private k.AcmInterop.waveInProc waveInProcDelegate = null;
+		private AcmInterop.waveInProc waveInProcDelegate = null;
 
 		private int recorderId = WAVE_MAPPER;
 
@@ -121,10 +121,10 @@ namespace Dalretro.Audio
 			if (deviceHandle == 0)
 				return 0;
 
-			k.AcmInterop.MmTime pTime = new k.AcmInterop.MmTime ();
+			AcmInterop.MmTime pTime = new AcmInterop.MmTime ();
 			pTime.wType = time;
 
-			RecorderEx.CheckResult(k.AcmInterop.il(deviceHandle, ref pTime, Conversion.ConversionConstants.MmTimeSize));
+			RecorderEx.CheckResult(AcmInterop.waveInGetPosition(deviceHandle, ref pTime, Conversion.ConversionConstants.MmTimeSize));
 			if (pTime.wType == time)
 			{
 				return pTime.ms;
@@ -146,7 +146,7 @@ namespace Dalretro.Audio
 		{
 			get 
 			{ 
-				int WavInDevices = k.AcmInterop.ir ();
+				int WavInDevices = AcmInterop.waveInGetNumDevs();
 
 				return WavInDevices;	
 			}
@@ -159,8 +159,8 @@ namespace Dalretro.Audio
 		/// <returns>The audio device name.</returns>
 		public static string GetRecorderName(int index)
 		{
-			k.AcmInterop.WaveInCaps lpCaps2 = new k.AcmInterop.WaveInCaps();
-			k.AcmInterop.ik (index, ref lpCaps2, Conversion.ConversionConstants.WaveInCapsSize);
+			AcmInterop.WaveInCaps lpCaps2 = new AcmInterop.WaveInCaps();
+			AcmInterop.waveInGetDevCaps(index, ref lpCaps2, Conversion.ConversionConstants.WaveInCapsSize);
 			return lpCaps2.szPname;
 		}
 
@@ -208,11 +208,11 @@ namespace Dalretro.Audio
 			}
 		}
 
-		private void addBuffer(ref k.AcmInterop.WaveHdr aHeader)
+		private void addBuffer(ref AcmInterop.WaveHdr aHeader)
 		{			
 			if (! isClosed)
 			{
-				CheckResult (k.AcmInterop.ip(deviceHandle, ref aHeader, 
+				CheckResult (AcmInterop.waveInAddBuffer(deviceHandle, ref aHeader, 
 					Conversion.ConversionConstants.WaveHdrSize));
 			}
 		}
@@ -260,27 +260,27 @@ namespace Dalretro.Audio
 		{
 			// stop 
 			isClosed = true; 
-			CheckResult (k.AcmInterop.iu (deviceHandle));
+			CheckResult (AcmInterop.waveInReset(deviceHandle));
 
 			state = DeviceState.Stopped;
 
 			// clean 
-			CheckResult (k.AcmInterop.iq(deviceHandle, ref pHdr1, 
+			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr1, 
 				Conversion.ConversionConstants.WaveHdrSize));
 
 			hHeader1.Free();
 
-			CheckResult (k.AcmInterop.iq(deviceHandle, ref pHdr2, 
+			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr2, 
 				Conversion.ConversionConstants.WaveHdrSize));
 
 			hHeader2.Free();
 
-			CheckResult (k.AcmInterop.iq(deviceHandle, ref pHdr3, 
+			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr3, 
 				Conversion.ConversionConstants.WaveHdrSize));
 
 			hHeader3.Free();
 
-			CheckResult (k.AcmInterop.it (deviceHandle));
+			CheckResult (AcmInterop.waveInClose(deviceHandle));
 
 			this.deviceHandle = 0;
 
@@ -320,11 +320,11 @@ namespace Dalretro.Audio
 		/// </summary>
 		public void PauseRecord()
 		{
-			CheckResult (k.AcmInterop.iw (deviceHandle));
+			CheckResult (AcmInterop.waveInStop(deviceHandle));
 			state = DeviceState.Paused;
 		}
 
-		private void WaveInCallback(IntPtr hdrvr, int uMsg, GCHandle dwUser, ref k.AcmInterop.WaveHdr wavhdr, int dwParam2)
+		private void WaveInCallback(IntPtr hdrvr, int uMsg, GCHandle dwUser, ref AcmInterop.WaveHdr wavhdr, int dwParam2)
 		{
 			switch (uMsg)
 			{
@@ -338,7 +338,7 @@ namespace Dalretro.Audio
 		// 
 		// Process the buffer received from the sound card
 		// 
-		private void processWaveHeader(ref k.AcmInterop.WaveHdr header)
+		private void processWaveHeader(ref AcmInterop.WaveHdr header)
 		{
 			// write data 
 			ReceiveHeader (ref header);		
@@ -387,26 +387,26 @@ namespace Dalretro.Audio
 				{
 					GCHandle dwUser = GCHandle.Alloc (this);
 
-					waveInProcDelegate = new k.AcmInterop.waveInProc(WaveInCallback);
+					waveInProcDelegate = new AcmInterop.waveInProc(WaveInCallback);
 
 					int mode = (recorderId == WAVE_MAPPER) ? 
 						CALLBACK_FUNCTION : 
 						(CALLBACK_FUNCTION | WAVE_MAPPED);
 
-					CheckResult (k.AcmInterop.ik(ref deviceHandle, (uint)recorderId, format, 
+					CheckResult (AcmInterop.waveInOpen(ref deviceHandle, (uint)recorderId, format, 
 						waveInProcDelegate, dwUser, mode));
 				}
 				else
 				{
 					waveInEvent = new WaveInMessages.WaveInWindow();
-					waveInEvent.ajz += new EventHandler(waveInEvent_Close);
-					waveInEvent.ajy += new EventHandler(WaveInEventCallback);
-					waveInEvent.aka += new k.AcmInterop.HeaderEventHandler (waveInEvent_Data);
+					waveInEvent.Close += new EventHandler(waveInEvent_Close);
+					waveInEvent.Open += new EventHandler(WaveInEventCallback);
+					waveInEvent.Data += new AcmInterop.HeaderEventHandler (waveInEvent_Data);
 
 					int mode = (this.recorderId == WAVE_MAPPER) ? CALLBACK_WINDOW : 
 						(CALLBACK_WINDOW | WAVE_MAPPED);
 
-					CheckResult (k.AcmInterop.il(ref deviceHandle, (uint)recorderId, format, 
+					CheckResult (AcmInterop.waveInOpen(ref deviceHandle, (uint)recorderId, format, 
 						waveInEvent.Handle, IntPtr.Zero, mode));
 
 				}
@@ -428,22 +428,22 @@ namespace Dalretro.Audio
 				pHdr3.dwUser = IntPtr.Zero;
 				pHdr3.dwFlags = 0;
 
-				CheckResult (k.AcmInterop.io(deviceHandle, ref pHdr1, 
+				CheckResult (AcmInterop.waveInPrepareHeader(deviceHandle, ref pHdr1, 
 					Conversion.ConversionConstants.WaveHdrSize));
-				CheckResult (k.AcmInterop.io(deviceHandle, ref pHdr2, 
+				CheckResult (AcmInterop.waveInPrepareHeader(deviceHandle, ref pHdr2, 
 					Conversion.ConversionConstants.WaveHdrSize));
-				CheckResult (k.AcmInterop.io(deviceHandle, ref pHdr3, 
+				CheckResult (AcmInterop.waveInPrepareHeader(deviceHandle, ref pHdr3, 
 					Conversion.ConversionConstants.WaveHdrSize));
-				CheckResult (k.AcmInterop.ip(deviceHandle, ref pHdr1, 
+				CheckResult (AcmInterop.waveInAddBuffer(deviceHandle, ref pHdr1, 
 					Conversion.ConversionConstants.WaveHdrSize));
-				CheckResult (k.AcmInterop.ip(deviceHandle, ref pHdr2, 
+				CheckResult (AcmInterop.waveInAddBuffer(deviceHandle, ref pHdr2, 
 					Conversion.ConversionConstants.WaveHdrSize));
-				CheckResult (k.AcmInterop.ip(deviceHandle, ref pHdr3, 
+				CheckResult (AcmInterop.waveInAddBuffer(deviceHandle, ref pHdr3, 
 					Conversion.ConversionConstants.WaveHdrSize));
 			}		
 
 			// Start recording 
-			CheckResult (k.AcmInterop.iv(deviceHandle));
+			CheckResult (AcmInterop.waveInStart(deviceHandle));
 
 			state = DeviceState.InProgress;
 		}
@@ -451,7 +451,7 @@ namespace Dalretro.Audio
 		private void waveInEvent_Data(object sender, IntPtr hdrPtr)
 		{
 
-			k.AcmInterop.WaveHdr header = (k.AcmInterop.WaveHdr) Marshal.PtrToStructure (hdrPtr, Conversion.ConversionConstants.WaveHdrType);
+			AcmInterop.WaveHdr header = (AcmInterop.WaveHdr) Marshal.PtrToStructure (hdrPtr, Conversion.ConversionConstants.WaveHdrType);
 
 			// write data 
 			ReceiveHeader (ref header);		
@@ -477,7 +477,7 @@ namespace Dalretro.Audio
 		// 
 		// Copy the recorded data out of the buffer
 		// 
-		private void ReceiveHeader (ref k.AcmInterop.WaveHdr header)
+		private void ReceiveHeader (ref AcmInterop.WaveHdr header)
 		{
 			int length = (int) header.dwBytesRecorded;
 			if (length > 0)
