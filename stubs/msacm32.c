@@ -586,7 +586,7 @@ static void mp3_encode(stream *s, const uint8_t *in, int len, int end)
                     : lame_encode_buffer(s->lame, (const short *)in, (const short *)in, frames, buf, cap);
     out_append(s, buf, n);
     if (end) {
-        n = lame_encode_flush_nogap(s->lame, buf, cap);
+        n = lame_encode_flush(s->lame, buf, cap);
         out_append(s, buf, n);
     }
     free(buf);
