@@ -20,6 +20,7 @@
 #define MMSYSERR_NODRIVER 6
 #define MMSYSERR_NOMEM 7
 #define MMSYSERR_NOTSUPPORTED 8
+#define MMSYSERR_BADERRNUM 9
 #define MMSYSERR_INVALFLAG 10
 #define MMSYSERR_INVALPARAM 11
 #define WAVERR_BADFORMAT 32
@@ -90,5 +91,33 @@ typedef struct wavout wavout;
 wavout *wavout_open(const char *path, const void *fmt, int fmtlen);
 void wavout_write(wavout *w, const void *data, int len);
 void wavout_close(wavout *w);
+
+/* Winmm.dll's own parts, shared by its files (winmm.c, mixer.c, mci.c). */
+typedef struct wavehdr_tag {
+    char *lpData;
+    int32_t dwBufferLength;
+    int32_t dwBytesRecorded;
+    intptr_t dwUser;
+    int32_t dwFlags;
+    int32_t dwLoops;
+    struct wavehdr_tag *lpNext;
+    intptr_t reserved;
+} WAVEHDR;
+
+#define CALLBACK_TYPEMASK 0x70000
+#define CALLBACK_NULL 0
+#define CALLBACK_WINDOW 0x10000
+#define CALLBACK_FUNCTION 0x30000
+
+/* Delivers a window message to a Mono window from any thread (see NOTES on Mono's XplatUI). */
+void post_message(intptr_t hwnd, int msg, intptr_t wparam, intptr_t lparam);
+/* The text of an MMSYSERR, WAVERR or MCIERR code; NULL for an unknown code. */
+const char *error_text(int code);
+/* The device id (0) of an open waveOut (in = 0) or waveIn (in = 1) handle, or -1. */
+int wave_device_of(int handle, int in);
+/* The path of a setting (an environment variable), or NULL. */
+const char *setting(const char *name);
+#define WAVE_OUT_FILE "DALRETRO_WAVE_OUT_FILE"
+#define WAVE_IN_FILE "DALRETRO_WAVE_IN_FILE"
 
 #endif

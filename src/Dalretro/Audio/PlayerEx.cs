@@ -465,7 +465,7 @@ namespace Dalretro.Audio
             else
                 foreach (AcmInterop.WaveHdr h in hdr)
                 {
-                    if (h.dwFlags == 0 || (h.dwFlags & 1) == 1)
+                    if ((h.dwFlags & 0x10) == 0x10)
                         return false;
                 }
 
