@@ -567,10 +567,12 @@ EXPORT int waveOutGetVolume(int id, uint32_t *volume)
 #define MMIO_REMOVEPROC 0x20000
 #define MMIO_FINDPROC 0x40000
 
+/* Installed procedures, the newest last: a search finds the newest first. */
 static struct {
     uint32_t fcc;
     void *proc;
 } io_procs[16];
+static int n_io_procs;
 
 EXPORT uint32_t mmioStringToFOURCC(const char *sz, unsigned flags)
 {
@@ -584,16 +586,18 @@ EXPORT void *mmioInstallIOProc(uint32_t fcc, void *proc, int flags)
 {
     void *result = NULL;
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < 16 && !result; i++) {
-        if (flags & MMIO_INSTALLPROC) {
-            if (proc && !io_procs[i].proc) {
-                io_procs[i].fcc = fcc;
-                result = io_procs[i].proc = proc;
-            }
-        } else if (io_procs[i].proc && io_procs[i].fcc == fcc && (!proc || proc == io_procs[i].proc)) {
+    if (flags & MMIO_INSTALLPROC) {
+        if (proc && n_io_procs < 16) {
+            io_procs[n_io_procs].fcc = fcc;
+            result = io_procs[n_io_procs++].proc = proc;
+        }
+    } else {
+        for (int i = n_io_procs - 1; i >= 0 && !result; i--) {
+            if (io_procs[i].fcc != fcc || (proc && proc != io_procs[i].proc))
+                continue;
             result = io_procs[i].proc;
             if (flags & MMIO_REMOVEPROC)
-                io_procs[i].proc = NULL;
+                memmove(io_procs + i, io_procs + i + 1, sizeof io_procs[0] * (--n_io_procs - i));
         }
     }
     pthread_mutex_unlock(&lock);

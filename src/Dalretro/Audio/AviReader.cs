@@ -111,7 +111,7 @@ namespace Dalretro.Audio
         /// <returns>A byte[] containing the audio data.</returns>
         public override byte[] ReadData()
         {
-            int len = GetLength();
+            int len = GetLengthInBytes();
 
             return this.ReadDataInBytes(0, len);
         }
@@ -122,9 +122,9 @@ namespace Dalretro.Audio
         /// <returns>The audio data.</returns>
         public override byte[] ReadData(int skipSeconds)
         {
-            int len = this.GetLength();
+            int len = this.GetLengthInBytes();
 
-            int skip = AcmInterop.AVIStreamTimeToSample(_pAVIStream, skipSeconds * 1000);
+            int skip = AcmInterop.AVIStreamTimeToSample(_pAVIStream, skipSeconds * 1000) * this.GetSampleSize();
 
             return this.ReadDataInBytes(skip, len);
         }
@@ -136,8 +136,8 @@ namespace Dalretro.Audio
         /// <returns>The audio data.</returns>
         public override byte[] ReadData(int skipSeconds,int readSeconds)
         {
-            int skip = AcmInterop.AVIStreamTimeToSample(_pAVIStream, skipSeconds * 1000);
-            int read = AcmInterop.AVIStreamTimeToSample(_pAVIStream, readSeconds * 1000);
+            int skip = AcmInterop.AVIStreamTimeToSample(_pAVIStream, skipSeconds * 1000) * this.GetSampleSize();
+            int read = AcmInterop.AVIStreamTimeToSample(_pAVIStream, readSeconds * 1000) * this.GetSampleSize();
 
             return this.ReadDataInBytes(skip, read);
         }
