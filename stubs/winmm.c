@@ -85,6 +85,7 @@ static struct posted {
 } *posts, **posts_end = &posts;
 static pthread_mutex_t posts_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t posts_wake = PTHREAD_COND_INITIALIZER;
+static int poster_running;
 
 static void *resolve_post_method(void)
 {
@@ -102,8 +103,17 @@ static void *poster_thread(void *arg)
     void *method = NULL, *stackdata, *cookie;
     pthread_mutex_lock(&posts_lock);
     for (;;) {
-        while (!posts)
-            pthread_cond_wait(&posts_wake, &posts_lock);
+        /* An idle poster ends, so that no thread of Mono's waits in here at shutdown. */
+        struct timespec ts;
+        clock_gettime(CLOCK_REALTIME, &ts);
+        ts.tv_sec += 1;
+        while (!posts && pthread_cond_timedwait(&posts_wake, &posts_lock, &ts) == 0)
+            ;
+        if (!posts) {
+            poster_running = 0;
+            pthread_mutex_unlock(&posts_lock);
+            return NULL;
+        }
         struct posted *p = posts;
         posts = p->next;
         if (!posts)
@@ -124,16 +134,15 @@ static void *poster_thread(void *arg)
 
 void post_message(intptr_t hwnd, int msg, intptr_t wparam, intptr_t lparam)
 {
-    static pthread_t poster;
-    static int started;
+    pthread_t poster;
     struct posted *p = calloc(1, sizeof *p);
     p->hwnd = hwnd;
     p->msg = msg;
     p->wparam = wparam;
     p->lparam = lparam;
     pthread_mutex_lock(&posts_lock);
-    if (!started) {
-        started = 1;
+    if (!poster_running) {
+        poster_running = 1;
         pthread_create(&poster, NULL, poster_thread, NULL);
         pthread_detach(poster);
     }
