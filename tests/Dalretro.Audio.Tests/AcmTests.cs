@@ -70,8 +70,8 @@ namespace Dalretro.Audio.Tests
             FormatDetails[] compatible = AudioCompressionManager.GetCompatibleFormatList(AudioCompressionManager.GetPcmFormat(2, 16, 44100));
             Assert.Contains(compatible, f => Wf(f.FormatHandle).wFormatTag == 85 && Wf(f.FormatHandle).nAvgBytesPerSec == 16000);
             Assert.True(compatible.Where(f => Wf(f.FormatHandle).wFormatTag == 85).All(f => Wf(f.FormatHandle).nSamplesPerSec == 44100));
-            Assert.Empty(AudioCompressionManager.GetCompatibleFormatList(AudioCompressionManager.GetMp3Format(2, 128, 44100))
-                .Where(f => Wf(f.FormatHandle).wFormatTag == 1 && Wf(f.FormatHandle).wBitsPerSample == 8));
+            Assert.DoesNotContain(AudioCompressionManager.GetCompatibleFormatList(AudioCompressionManager.GetMp3Format(2, 128, 44100)),
+                f => Wf(f.FormatHandle).wFormatTag == 1 && Wf(f.FormatHandle).wBitsPerSample == 8);
         }
 
         [Fact]
