@@ -63,6 +63,14 @@ static void *play_thread(void *arg)
     return NULL;
 }
 
+static int is_playing(mci_device *d)
+{
+    pthread_mutex_lock(&mci_lock);
+    int playing = d->playing;
+    pthread_mutex_unlock(&mci_lock);
+    return playing;
+}
+
 /* Stops the playing thread; called without the lock. */
 static void halt(mci_device *d)
 {
@@ -201,11 +209,8 @@ static int ms(mci_device *d, int bytes)
 static int status(mci_device *d, char **tok, int n, char *ret, int size)
 {
     int *v = NULL;
-    pthread_mutex_lock(&mci_lock);
-    int playing = d->playing;
-    pthread_mutex_unlock(&mci_lock);
     if (n >= 1 && is(tok[0], "mode"))
-        answer(ret, size, "%s", playing ? "playing" : d->paused ? "paused" : "stopped");
+        answer(ret, size, "%s", is_playing(d) ? "playing" : d->paused ? "paused" : "stopped");
     else if (n >= 1 && is(tok[0], "position"))
         answer(ret, size, "%d", ms(d, d->pos));
     else if (n >= 1 && is(tok[0], "length"))
@@ -270,19 +275,10 @@ static int play(mci_device *d, char **tok, int n)
     }
     if (from > ms(d, d->len))
         return MCIERR_OUTOFRANGE;
-    pthread_mutex_lock(&mci_lock);
-    int playing = d->playing;
-    pthread_mutex_unlock(&mci_lock);
-    if (!playing || from >= 0 || to >= 0)
+    if (!is_playing(d) || from >= 0 || to >= 0)
         start(d, from, to);
-    while (wait) {
-        pthread_mutex_lock(&mci_lock);
-        playing = d->playing;
-        pthread_mutex_unlock(&mci_lock);
-        if (!playing)
-            break;
+    while (wait && is_playing(d))
         usleep(5000);
-    }
     return 0;
 }
 
@@ -334,9 +330,7 @@ static int command(const char *cmd, char *ret, int size)
         if (d->paused)
             start(d, -1, ms(d, d->end));
     } else {
-        pthread_mutex_lock(&mci_lock);
-        int playing = d->playing;
-        pthread_mutex_unlock(&mci_lock);
+        int playing = is_playing(d);
         halt(d);
         d->paused = is(verb, "pause") && playing;
         if (is(verb, "stop"))

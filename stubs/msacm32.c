@@ -525,18 +525,7 @@ static void pcm_run(stream *s, int end)
     int maxout = (int)((s->npending + 2) / step) + 2;
     float *f = malloc(sizeof(float) * (size_t)maxout * ch);
     uint8_t *b = malloc((size_t)maxout * s->pd.block);
-    int n = 0;
-    while (n < maxout && (s->pos + 1 < s->npending || (end && s->pos < s->npending))) {
-        int k = (int)s->pos;
-        double t = s->pos - k;
-        for (int c = 0; c < ch; c++) {
-            float x0 = s->pending[(size_t)k * ch + c];
-            float x1 = k + 1 < s->npending ? s->pending[(size_t)(k + 1) * ch + c] : x0;
-            f[(size_t)n * ch + c] = (float)(x0 + (x1 - x0) * t);
-        }
-        n++;
-        s->pos += step;
-    }
+    int n = pcm_interpolate(s->pending, s->npending, ch, &s->pos, step, end, f, maxout);
     pcm_encode(&s->pd, f, n, b);
     out_append(s, b, n * s->pd.block);
     int used = (int)s->pos < s->npending ? (int)s->pos : s->npending;

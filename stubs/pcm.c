@@ -113,25 +113,34 @@ void pcm_remix(const float *in, int frames, int sch, float *out, int dch)
     }
 }
 
+int pcm_interpolate(const float *in, int frames, int ch, double *pos, double step, int end, float *out, int maxout)
+{
+    int n = 0;
+    while (n < maxout && (*pos + 1 < frames || (end && *pos < frames))) {
+        int k = (int)*pos;
+        double t = *pos - k;
+        for (int c = 0; c < ch; c++) {
+            float x0 = in[(size_t)k * ch + c];
+            float x1 = k + 1 < frames ? in[(size_t)(k + 1) * ch + c] : x0;
+            out[(size_t)n * ch + c] = (float)(x0 + (x1 - x0) * t);
+        }
+        n++;
+        *pos += step;
+    }
+    return n;
+}
+
 uint8_t *pcm_convert(const pcmfmt *src, const uint8_t *in, int len, const pcmfmt *dst, int *outlen)
 {
     int frames = len / src->block;
+    double pos = 0;
     float *a = malloc(sizeof(float) * ((size_t)frames * src->channels + 1));
     float *b = malloc(sizeof(float) * ((size_t)frames * dst->channels + 1));
     pcm_decode(src, in, frames, a);
     pcm_remix(a, frames, src->channels, b, dst->channels);
     int outframes = (int)((int64_t)frames * dst->rate / src->rate);
     float *c = malloc(sizeof(float) * ((size_t)outframes * dst->channels + 1));
-    for (int i = 0; i < outframes; i++) {
-        double pos = (double)i * src->rate / dst->rate;
-        int k = (int)pos;
-        double t = pos - k;
-        for (int ch = 0; ch < dst->channels; ch++) {
-            float x0 = b[(size_t)k * dst->channels + ch];
-            float x1 = k + 1 < frames ? b[(size_t)(k + 1) * dst->channels + ch] : x0;
-            c[(size_t)i * dst->channels + ch] = (float)(x0 + (x1 - x0) * t);
-        }
-    }
+    outframes = pcm_interpolate(b, frames, dst->channels, &pos, (double)src->rate / dst->rate, 1, c, outframes);
     *outlen = outframes * dst->block;
     uint8_t *out = malloc(*outlen + 1);
     pcm_encode(dst, c, outframes, out);

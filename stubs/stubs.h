@@ -78,6 +78,9 @@ void pcm_decode(const pcmfmt *f, const uint8_t *in, int frames, float *out);
 void pcm_encode(const pcmfmt *f, const float *in, int frames, uint8_t *out);
 /* Maps frames of sch channels onto dch channels. */
 void pcm_remix(const float *in, int frames, int sch, float *out, int dch);
+/* Linear interpolation of frames at *pos, *pos + step, ...: at most maxout frames, while a next
+   frame follows, or at the end while the position lies in the input. Returns the frames made. */
+int pcm_interpolate(const float *in, int frames, int ch, double *pos, double step, int end, float *out, int maxout);
 /* Converts a whole buffer from one PCM layout to another (channels, rate, bits); malloc'd result. */
 uint8_t *pcm_convert(const pcmfmt *src, const uint8_t *in, int len, const pcmfmt *dst, int *outlen);
 

@@ -280,6 +280,7 @@ static void *device_thread(void *arg)
 {
     device *d = arg;
     int slice = d->avg / 100 / d->block * d->block;
+    uint8_t silence = ((WAVEFORMATEX *)d->fmt)->wBitsPerSample == 8 ? 0x80 : 0;
     if (slice < d->block)
         slice = d->block;
     pthread_mutex_lock(&lock);
@@ -304,8 +305,7 @@ static void *device_thread(void *arg)
             continue;
         if (d->in) {
             for (int i = 0; i < n; i++)
-                h->lpData[d->offset + i] = d->input_pos < d->input_len ? d->input[d->input_pos++]
-                                                                       : (d->block / ((WAVEFORMATEX *)d->fmt)->nChannels == 1 ? 0x80 : 0);
+                h->lpData[d->offset + i] = d->input_pos < d->input_len ? d->input[d->input_pos++] : silence;
             h->dwBytesRecorded = d->offset + n;
         } else {
             wavout_write(d->out, h->lpData + d->offset, n);
