@@ -54,9 +54,9 @@ namespace TrialReminder
 			this.copyrightLabel.Size = new Size(300, 18);
 
 			this.descriptionLabel.Location = new Point(120, 100);
-			this.descriptionLabel.Size = new Size(300, 36);
+			this.descriptionLabel.Size = new Size(300, 48);
 
-			this.infoLabel.Location = new Point(12, 144);
+			this.infoLabel.Location = new Point(12, 156);
 			this.infoLabel.Size = new Size(408, 36);
 			this.infoLabel.Text = "This is a trial version. Please visit our web site to order the full version.";
 
@@ -64,7 +64,7 @@ namespace TrialReminder
 			string[] texts = { "Home page", "Order", "Tips", "Support" };
 			for (int i = 0; i < links.Length; i++)
 			{
-				links[i].Location = new Point(12 + i * 100, 188);
+				links[i].Location = new Point(12 + i * 100, 200);
 				links[i].Size = new Size(96, 18);
 				links[i].TabIndex = i;
 				links[i].Text = texts[i];
@@ -72,14 +72,14 @@ namespace TrialReminder
 			}
 
 			this.okButton.DialogResult = DialogResult.OK;
-			this.okButton.Location = new Point(345, 216);
+			this.okButton.Location = new Point(345, 228);
 			this.okButton.Size = new Size(75, 24);
 			this.okButton.TabIndex = 4;
 			this.okButton.Text = "OK";
 
 			this.AcceptButton = this.okButton;
 			this.CancelButton = this.okButton;
-			this.ClientSize = new Size(432, 252);
+			this.ClientSize = new Size(432, 264);
 			this.Controls.AddRange(new Control[] {
 				this.logoPictureBox, this.titleLabel, this.productLabel, this.versionLabel,
 				this.copyrightLabel, this.descriptionLabel, this.infoLabel, this.homeLinkLabel,

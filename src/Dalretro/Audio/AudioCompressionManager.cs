@@ -142,11 +142,11 @@ namespace Dalretro.Audio
 		internal static string CloseWavCommand = "close mywav";
 		internal static string WavStatusCommand = @"status mywav mode";
 
-		internal static string PauseSongCommand = @"pause song";
-		internal static string PlaySongCommand = @"play song";
-		internal static string StopSongCommand = @"stop song";
-		internal static string CloseSongCommand = @"close song";
-		internal static string ResumeSongCommand = @"resume song";
+		internal static string PauseSongCommand = @"pause ";
+		internal static string PlaySongCommand = @"play ";
+		internal static string StopSongCommand = @"stop ";
+		internal static string CloseSongCommand = @"close ";
+		internal static string ResumeSongCommand = @"resume ";
 		internal static string CloseAllCommand = @"close all";
 
 		private AcmInterop.acmDriverEnumCallback acmDriverEnumCallbackProc;

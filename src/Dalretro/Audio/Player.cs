@@ -44,7 +44,7 @@ namespace Dalretro.Audio
         /// <returns></returns>
         public int Pause()
         {
-            return AcmInterop.mciSendString("pause " + fileName,
+            return AcmInterop.mciSendString(AudioCompressionManager.PauseSongCommand + fileName,
                 null, 0, 0);
         }
 
@@ -59,7 +59,7 @@ namespace Dalretro.Audio
             ret = AcmInterop.mciSendString("play \"" + fileName + "\"",
                 null, 0, 0);
 
-            ret = AcmInterop.mciSendString("play " + fileName, null, 0, 0);
+            ret = AcmInterop.mciSendString(AudioCompressionManager.PlaySongCommand + fileName, null, 0, 0);
 
             return ret;
         }
@@ -70,7 +70,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Stop()
         {
-            return AcmInterop.mciSendString("stop " + fileName, null, 0, 0);
+            return AcmInterop.mciSendString(AudioCompressionManager.StopSongCommand + fileName, null, 0, 0);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Close()
         {
-            int ret = AcmInterop.mciSendString("close " + fileName,
+            int ret = AcmInterop.mciSendString(AudioCompressionManager.CloseSongCommand + fileName,
                 null, 0, 0);
             return ret;
         }
@@ -90,7 +90,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Resume()
         {
-            return AcmInterop.mciSendString("resume " + fileName, null, 
+            return AcmInterop.mciSendString(AudioCompressionManager.ResumeSongCommand + fileName, null, 
                 0, 0);
         }
 
