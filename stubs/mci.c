@@ -83,15 +83,19 @@ static void halt(mci_device *d)
     }
 }
 
-static void start(mci_device *d, int from, int to)
+/* The whole frames that play in the given milliseconds, in bytes. */
+static int bytes(mci_device *d, int ms)
+{
+    return (int)((int64_t)ms * d->fmt.nAvgBytesPerSec / 1000) / d->fmt.nBlockAlign * d->fmt.nBlockAlign;
+}
+
+/* Plays from a position in ms (the current one if negative) to an end in bytes (the file's if negative). */
+static void start(mci_device *d, int from, int end)
 {
     halt(d);
-    int block = d->fmt.nBlockAlign;
     if (from >= 0)
-        d->pos = (int)((int64_t)from * d->fmt.nAvgBytesPerSec / 1000) / block * block;
-    d->end = to >= 0 ? (int)((int64_t)to * d->fmt.nAvgBytesPerSec / 1000) / block * block : d->len;
-    if (d->end > d->len)
-        d->end = d->len;
+        d->pos = bytes(d, from);
+    d->end = end >= 0 && end < d->len ? end : d->len;
     if (d->pos >= d->end)
         d->pos = 0;
     d->playing = 1;
@@ -255,7 +259,7 @@ static int set(mci_device *d, char **tok, int n)
         if (value > ms(d, d->len))
             return MCIERR_OUTOFRANGE;
         halt(d);
-        d->pos = (int)((int64_t)value * d->fmt.nAvgBytesPerSec / 1000) / d->fmt.nBlockAlign * d->fmt.nBlockAlign;
+        d->pos = bytes(d, value);
     }
     return 0;
 }
@@ -276,7 +280,7 @@ static int play(mci_device *d, char **tok, int n)
     if (from > ms(d, d->len))
         return MCIERR_OUTOFRANGE;
     if (!is_playing(d) || from >= 0 || to >= 0)
-        start(d, from, to);
+        start(d, from, to >= 0 ? bytes(d, to) : -1);
     while (wait && is_playing(d))
         usleep(5000);
     return 0;
@@ -328,7 +332,7 @@ static int command(const char *cmd, char *ret, int size)
         close_device(d);
     } else if (is(verb, "resume")) {
         if (d->paused)
-            start(d, -1, ms(d, d->end));
+            start(d, -1, d->end);
     } else {
         int playing = is_playing(d);
         halt(d);

@@ -49,6 +49,7 @@ namespace Dalretro.Audio
 
         private AcmInterop.WaveHdr[] hdr = new AcmInterop.WaveHdr[3]; // Header for audio blocks
         private GCHandle[] gch = new GCHandle[3];   // Handles for audio blocks headers
+        private GCHandle hdrHandle;   // Keeps the headers at one address while the device holds them
 
         /// <summary>
         /// Constructs the PlayerEx object.
@@ -241,6 +242,7 @@ namespace Dalretro.Audio
             bufferSize = ConversionConstants.
                 ComputeBufferSize(this.format, autoSizeBuffer, bufferSize);
 
+            hdrHandle = GCHandle.Alloc(hdr, GCHandleType.Pinned);
             for (int i = 0; i < hdr.Length; i++)
             {
                 byte[] temp = new byte[bufferSize];
@@ -507,6 +509,7 @@ namespace Dalretro.Audio
             }
 
             ThrowOnError(AcmInterop.waveOutClose(handle));
+            hdrHandle.Free();
 
             state = DeviceState.Closed;
             bufferData = new byte[0];
@@ -517,10 +520,10 @@ namespace Dalretro.Audio
 
         internal void StopAndReset()
         {
+            que.Clear();
             ThrowOnError(AcmInterop.waveOutReset(handle));
 
             state = DeviceState.Stopped;
-            que.Clear();
         }
 
         /// <summary>

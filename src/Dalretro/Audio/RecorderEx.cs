@@ -32,14 +32,14 @@ namespace Dalretro.Audio
 
 		private bool noWindow;
 
+		// The headers stay at one address while the device holds them.
+		private AcmInterop.WaveHdr[] headers = new AcmInterop.WaveHdr[3];
 		private GCHandle hBuffer1;
-		private AcmInterop.WaveHdr pHdr1 = new AcmInterop.WaveHdr();
+		private ref AcmInterop.WaveHdr pHdr1 { get { return ref headers[0]; } }
 
-		private GCHandle hBuffer2;
-		private AcmInterop.WaveHdr pHdr2 = new AcmInterop.WaveHdr();
+		private ref AcmInterop.WaveHdr pHdr2 { get { return ref headers[1]; } }
 
-		private GCHandle hBuffer3;
-		private AcmInterop.WaveHdr pHdr3 = new AcmInterop.WaveHdr();
+		private ref AcmInterop.WaveHdr pHdr3 { get { return ref headers[2]; } }
 
 		private int buffersize;
 
@@ -84,9 +84,7 @@ namespace Dalretro.Audio
 			// 
 			// Buffers configuration
 			// 
-			hBuffer1 = GCHandle.Alloc(pHdr1,GCHandleType.Pinned);
-			hBuffer2 = GCHandle.Alloc(pHdr2,GCHandleType.Pinned);
-			hBuffer3 = GCHandle.Alloc(pHdr3,GCHandleType.Pinned);
+			hBuffer1 = GCHandle.Alloc(headers,GCHandleType.Pinned);
 
 			isClosed = false; 
 			state = DeviceState.Closed;
