@@ -457,6 +457,7 @@ typedef struct {
     float *pending;
     int npending, cap_pending;
     double pos;
+    int64_t frames_in, frames_out;
     lame_global_flags *lame;
     mpg123_handle *mpg;
     uint8_t *out;
@@ -479,6 +480,7 @@ static void stream_reset(stream *s)
 {
     s->ncarry = s->npending = s->nout = 0;
     s->pos = 0;
+    s->frames_in = s->frames_out = 0;
     if (s->lame) {
         lame_close(s->lame);
         s->lame = NULL;
@@ -517,15 +519,19 @@ static int codec_start(stream *s)
     return mpg123_open_feed(s->mpg) == MPG123_OK ? 0 : -1;
 }
 
-/* Resamples the pending frames into the output; at the end the last frames are flushed too. */
+/* Resamples the pending frames into the output; at the end the last frames are flushed too, up to
+ * the count that the whole input gives at the new rate. */
 static void pcm_run(stream *s, int end)
 {
     int ch = s->pd.channels;
     double step = (double)s->ps.rate / s->pd.rate;
     int maxout = (int)((s->npending + 2) / step) + 2;
+    if (end && s->frames_in * s->pd.rate / s->ps.rate - s->frames_out < maxout)
+        maxout = (int)(s->frames_in * s->pd.rate / s->ps.rate - s->frames_out);
     float *f = malloc(sizeof(float) * (size_t)maxout * ch);
     uint8_t *b = malloc((size_t)maxout * s->pd.block);
     int n = pcm_interpolate(s->pending, s->npending, ch, &s->pos, step, end, f, maxout);
+    s->frames_out += n;
     pcm_encode(&s->pd, f, n, b);
     out_append(s, b, n * s->pd.block);
     int used = (int)s->pos < s->npending ? (int)s->pos : s->npending;
@@ -553,6 +559,7 @@ static void pcm_feed(stream *s, const uint8_t *in, int len, int end)
     }
     pcm_remix(a, frames, s->ps.channels, s->pending + (size_t)s->npending * s->pd.channels, s->pd.channels);
     s->npending += frames;
+    s->frames_in += frames;
     if (s->ps.rate == s->pd.rate) {
         uint8_t *b = malloc((size_t)s->npending * s->pd.block + 1);
         pcm_encode(&s->pd, s->pending, s->npending, b);

@@ -1278,7 +1278,7 @@ namespace Dalretro.Audio
 			int newSamplesPerSec = wfx.nSamplesPerSec * persent / 100;
 
 			IntPtr pcmFormat = GetPcmFormat(wfx.nChannels, wfx.wBitsPerSample, newSamplesPerSec);
-			byte[] pcmResult = Convert(ptrWF, pcmFormat, data, false);
+			byte[] pcmResult = Convert(pcmFormat, ptrWF, data, false);
 			if (!wfx1.Equals(wfx))
 				pcmResult = Convert(ptrWF, format, pcmResult, false);
 			return pcmResult;
@@ -1912,9 +1912,9 @@ namespace Dalretro.Audio
 			AcmInterop._acmFormatEnumCallback compEnum = new AcmInterop._acmFormatEnumCallback(CompatibleFormatsEnum);
 			AcmInterop.AcmFormatDetails fmt = new AcmInterop.AcmFormatDetails();
 			IntPtr wfex = Marshal.AllocHGlobal(ConversionConstants.InitialSize);
-			AcmInterop.WaveFormatEx wfexstr = (AcmInterop.WaveFormatEx)Marshal.PtrToStructure(format, ConversionConstants.WaveFormatExType);
+			byte[] wfexBytes = FormatBytes(format);
 			fmt.cbStruct = ConversionConstants.AcmFormatDetailsSize;
-			Marshal.StructureToPtr(wfexstr, wfex, true);
+			Marshal.Copy(wfexBytes, 0, wfex, wfexBytes.Length);
 			fmt.pwfx = wfex;
 			fmt.cbwfx = ConversionConstants.InitialSize;
 			ArrayList list = new ArrayList();
@@ -2027,26 +2027,22 @@ namespace Dalretro.Audio
 			{
 				byte[] temp = new byte[data.Length];
 				Buffer.BlockCopy(data, 0, temp, 0, temp.Length);
-				ByteReverse(temp, wfx.wBitsPerSample);
+				ByteReverse(temp, wfx.nBlockAlign);
 				return temp;
 			}
 
 			IntPtr ptr = GetCompatibleFormat(format, PcmFormatTag);
 			byte[] pcm = Convert(format, ptr, data, false);
-			ByteReverse(pcm, 16);
+			ByteReverse(pcm, GetWaveFormat(ptr).nBlockAlign);
 			return Convert(ptr, format, pcm, false);
 		}
 
-		private static void ByteReverse(byte[] data, short bitsPerSample)
+		private static void ByteReverse(byte[] data, short blockAlign)
 		{
-			if (bitsPerSample == 16) // 16 bit
-			{
-				short[] newData = LoadWaveData(data);
-				Array.Reverse(newData);
-				Buffer.BlockCopy(newData, 0, data, 0, data.Length);
-			}
-			else
-				Array.Reverse(data);
+			byte[] frames = (byte[])data.Clone();
+			int count = data.Length / blockAlign;
+			for (int i = 0; i < count; i++)
+				Buffer.BlockCopy(frames, i * blockAlign, data, (count - 1 - i) * blockAlign, blockAlign);
 		}
 
 		/// <summary>
