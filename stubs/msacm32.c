@@ -520,14 +520,15 @@ static int codec_start(stream *s)
 }
 
 /* Resamples the pending frames into the output; at the end the last frames are flushed too, up to
- * the count that the whole input gives at the new rate. */
+ * the count of output frames that start within the whole input. */
 static void pcm_run(stream *s, int end)
 {
     int ch = s->pd.channels;
     double step = (double)s->ps.rate / s->pd.rate;
     int maxout = (int)((s->npending + 2) / step) + 2;
-    if (end && s->frames_in * s->pd.rate / s->ps.rate - s->frames_out < maxout)
-        maxout = (int)(s->frames_in * s->pd.rate / s->ps.rate - s->frames_out);
+    int64_t total = (s->frames_in * s->pd.rate + s->ps.rate - 1) / s->ps.rate;
+    if (end && total - s->frames_out < maxout)
+        maxout = (int)(total - s->frames_out);
     float *f = malloc(sizeof(float) * (size_t)maxout * ch);
     uint8_t *b = malloc((size_t)maxout * s->pd.block);
     int n = pcm_interpolate(s->pending, s->npending, ch, &s->pos, step, end, f, maxout);
