@@ -137,6 +137,25 @@ EXPORT void AVIFileExit(void)
 {
 }
 
+/* A buffer that lies wholly below 2 GB, since the IO procedure takes its address as a signed 32-bit
+ * int: asked for at low addresses, not over another mapping where the system can say so. */
+static uint8_t *low_buffer(size_t size)
+{
+    int flags = MAP_PRIVATE | MAP_ANONYMOUS;
+#ifdef MAP_FIXED_NOREPLACE
+    flags |= MAP_FIXED_NOREPLACE;
+#endif
+    for (uintptr_t hint = 0x10000000; hint < 0x80000000u; hint += 0x10000000) {
+        uint8_t *p = mmap((void *)hint, size, PROT_READ | PROT_WRITE, flags, -1, 0);
+        if (p == MAP_FAILED)
+            continue;
+        if ((uintptr_t)p + size <= 0x80000000u)
+            return p;
+        munmap(p, size);
+    }
+    return MAP_FAILED;
+}
+
 EXPORT int AVIFileOpen(int *ppfile, const char *name, int mode, void *handler)
 {
     const char *plus = name ? strrchr(name, '+') : NULL, *dot = name ? strrchr(name, '.') : NULL;
@@ -152,7 +171,7 @@ EXPORT int AVIFileOpen(int *ppfile, const char *name, int mode, void *handler)
     MMIOINFO info;
     memset(&info, 0, sizeof info);
     info.fccIOProc = fcc;
-    uint8_t *low = mmap(NULL, 65536, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+    uint8_t *low = low_buffer(65536);
     if (low == MAP_FAILED)
         return AVIERR_FILEREAD;
     int err = 0;

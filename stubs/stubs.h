@@ -112,7 +112,8 @@ typedef struct wavehdr_tag {
 #define CALLBACK_WINDOW 0x10000
 #define CALLBACK_FUNCTION 0x30000
 
-/* Delivers a window message to a Mono window from any thread (see NOTES on Mono's XplatUI). */
+/* Delivers a window message to a Mono window from any thread, through Mono's internal
+ * System.Windows.Forms.XplatUI.PostMessage called with Mono's embedding API (winmm.c). */
 void post_message(intptr_t hwnd, int msg, intptr_t wparam, intptr_t lparam);
 /* The text of an MMSYSERR, WAVERR or MCIERR code; NULL for an unknown code. */
 const char *error_text(int code);

@@ -12,5 +12,5 @@ namespace Conversion
 				Dalretro.Audio.AcmInterop.ACM_METRIC_MAX_SIZE_FORMAT, out size), InvalidFormatMessage);
 			return size;
 		}
-	}
-}
+	}//class ConversionConstants
+}//namespace Conversion
