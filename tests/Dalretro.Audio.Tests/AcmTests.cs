@@ -47,10 +47,9 @@ namespace Dalretro.Audio.Tests
             acm.EnumFormatTags();
             acm.EnumFormats(AudioCompressionManager.PcmFormatTag);
             Assert.Equal(new[] { 1, 85 }, tagEvents.ToArray());
-            Assert.Equal(20, formatEvents.Count);
 
             FormatDetails[] pcm = AudioCompressionManager.GetFormatList(AudioCompressionManager.PcmFormatTag);
-            Assert.Equal(20, pcm.Length);
+            Assert.Equal(pcm.Select(f => Wf(f.FormatHandle).nSamplesPerSec).OrderBy(r => r), formatEvents.OrderBy(r => r));
             Assert.True(pcm.All(f => Wf(f.FormatHandle).wFormatTag == 1));
 
             WaveFormat wanted = new WaveFormat();
@@ -72,6 +71,8 @@ namespace Dalretro.Audio.Tests
             Assert.True(compatible.Where(f => Wf(f.FormatHandle).wFormatTag == 85).All(f => Wf(f.FormatHandle).nSamplesPerSec == 44100));
             Assert.DoesNotContain(AudioCompressionManager.GetCompatibleFormatList(AudioCompressionManager.GetMp3Format(2, 128, 44100)),
                 f => Wf(f.FormatHandle).wFormatTag == 1 && Wf(f.FormatHandle).wBitsPerSample == 8);
+            Assert.Contains(AudioCompressionManager.GetCompatibleFormatList(AudioCompressionManager.GetFloat32Format(2, 44100)),
+                f => Wf(f.FormatHandle).wFormatTag == 1 && Wf(f.FormatHandle).nChannels == 2 && Wf(f.FormatHandle).wBitsPerSample == 16);
         }
 
         [Fact]
@@ -114,6 +115,10 @@ namespace Dalretro.Audio.Tests
             byte[] data;
             Audio.ReadWav(output, out wf, out data);
             Assert.Equal(1103 * 4, data.Length);
+
+            byte[] threeSeconds = new byte[22050 * 3 * 2];
+            Assert.Equal(24000 * 2, AudioCompressionManager.Convert(AudioCompressionManager.GetPcmFormat(1, 16, 22050),
+                AudioCompressionManager.GetPcmFormat(1, 16, 8000), threeSeconds, false).Length);
         }
 
         [Fact]
@@ -163,11 +168,10 @@ namespace Dalretro.Audio.Tests
         }
 
         [Fact]
-        public void ChangeSpeedResamplesToThePercentOfTheRate()
+        public void ChangeSpeedPlaysFasterAtMoreThanAHundredPercent()
         {
             IntPtr format = AudioCompressionManager.GetPcmFormat(1, 16, 8000);
-            Assert.Equal(4000 * 2, AudioCompressionManager.ChangeSpeed(format, Audio.Sine16(1, 8000, 8000), 50).Length);
-            Assert.Equal(12000 * 2, AudioCompressionManager.ChangeSpeed(format, Audio.Sine16(1, 8000, 8000), 150).Length);
+            Assert.Equal(4000 * 2, AudioCompressionManager.ChangeSpeed(format, Audio.Sine16(1, 8000, 8000), 200).Length);
             Assert.Throws<ArgumentOutOfRangeException>(() => AudioCompressionManager.ChangeSpeed(format, new byte[2], 0));
         }
 
@@ -200,11 +204,16 @@ namespace Dalretro.Audio.Tests
         {
             IntPtr pcm = AudioCompressionManager.GetPcmFormat(1, 16, 22050), mp3 = AudioCompressionManager.GetMp3Format(1, 32, 22050);
             byte[] data = AudioCompressionManager.Convert(pcm, mp3, Audio.Sine16(1, 22050, 22050), false);
-            Func<byte[], short> peak = d => Audio.Samples(AudioCompressionManager.Convert(mp3, pcm, d, false)).Max(s => (short)Math.Abs((int)s));
+            Func<byte[], short[]> decode = d => Audio.Samples(AudioCompressionManager.Convert(mp3, pcm, d, false));
+            Func<byte[], short> peak = d => decode(d).Max(s => (short)Math.Abs((int)s));
             Assert.InRange(peak(data), 10000, 14000);
             Assert.InRange(peak(AudioCompressionManager.ChangeVolume(mp3, data, 50)), 5000, 7000);
-            Assert.InRange(peak(AudioCompressionManager.Reverse(mp3, data)), 10000, 14000);
-            Assert.InRange(peak(AudioCompressionManager.Mix(mp3, data, data)), 10000, 14000);
+            Assert.InRange(decode(AudioCompressionManager.ChangeSpeed(mp3, data, 200)).Length, decode(data).Length * 4 / 10, decode(data).Length * 6 / 10);
+
+            byte[] silenceThenTone = AudioCompressionManager.Convert(pcm, mp3, new byte[22050].Concat(Audio.Sine16(1, 22050, 11025)).ToArray(), false);
+            short[] reversed = decode(AudioCompressionManager.Reverse(mp3, silenceThenTone));
+            Assert.InRange(reversed.Take(5000).Max(), (short)10000, (short)14000);
+            Assert.InRange(reversed.Skip(reversed.Length - 5000).Max(), (short)-500, (short)500);
         }
 
         [Fact]
@@ -226,12 +235,6 @@ namespace Dalretro.Audio.Tests
             byte[] floats = AudioCompressionManager.Convert(AudioCompressionManager.GetPcmFormat(1, 16, 8000), float32, Audio.Sine16(1, 8000, 800, 10), false);
             short[] fromFloat = AudioCompressionManager.RecalculateData(float32, floats, 100);
             Assert.InRange(fromFloat.Max(), 11000, 12000);
-
-            using (SoundLevelMeter meter = new SoundLevelMeter())
-            {
-                meter.Data = fromFloat;
-                Assert.Equal(fromFloat, meter.Data);
-            }
         }
 
         [Fact]

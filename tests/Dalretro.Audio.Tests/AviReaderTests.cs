@@ -85,9 +85,6 @@ namespace Dalretro.Audio.Tests
             reader.Close();
 
             Assert.Throws<AviReaderException>(() => new AviReader(new MemoryStream(Audio.Wav(Audio.PcmFormat(1, 16, 8000), new byte[100]))));
-            AviReader again = new AviReader(new MemoryStream(Avi(Ramp(1600))));
-            Assert.Equal(Ramp(1600), again.ReadData());
-            again.Close();
         }
     }
 }

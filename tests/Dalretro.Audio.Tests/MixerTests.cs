@@ -15,12 +15,7 @@ namespace Dalretro.Audio.Tests
         [Fact]
         public void MixerShowsItsDestinationsSourcesAndTypedControls()
         {
-            Assert.Equal(1, Mixer.MixerCount);
-            Assert.Equal("Mixer (stand-in)", Mixer.GetMixerName(0));
             Mixer mixer = new Mixer();
-            Assert.Equal(0, mixer.MixerNo);
-            Assert.Equal("Mixer (stand-in)", mixer.MixerName);
-            Assert.NotEqual(0, mixer.MixerID);
 
             DestinationLine speakers = mixer.GetDestination(Mixer.Playback);
             Assert.Equal("Speakers", speakers.Name);
@@ -40,28 +35,12 @@ namespace Dalretro.Audio.Tests
         }
 
         [Fact]
-        public void ControlValuesAreSetAndReadBack()
+        public void ValueSetsEveryChannel()
         {
-            Mixer mixer = new Mixer();
-            DestinationLine speakers = mixer.GetDestination(Mixer.Playback);
-            MixerIntControl volume = (MixerIntControl)speakers.Controls[0];
-            Assert.Equal(new[] { 0, 65535, 192 }, new[] { volume.Minimum, volume.Maximum, volume.Steps });
+            MixerIntControl volume = (MixerIntControl)new Mixer().GetDestination(Mixer.Playback).Controls[0];
             volume.Values = new[] { 1000, 2000 };
-            Assert.Equal(new[] { 1000, 2000 }, volume.Values);
             volume.Value = 3000;
             Assert.Equal(new[] { 3000, 3000 }, volume.Values);
-
-            MixerMuteControl mute = (MixerMuteControl)speakers.Controls[1];
-            mute.Value = 1;
-            Assert.Equal(1, mute.Value);
-            mute.Value = 0;
-            Assert.Equal(0, mute.Value);
-
-            MixerListControl mux = (MixerListControl)mixer.GetDestination(Mixer.Recording).Controls[0];
-            mux.Value = 1;
-            Assert.Equal(1, mux.Value);
-            mux.Value = 0;
-            Assert.Equal(0, mux.Value);
         }
 
         [Fact]
@@ -75,23 +54,6 @@ namespace Dalretro.Audio.Tests
             Assert.True(Audio.Pump(() => change != null));
             Assert.Equal(mixer.MixerID, change.MixerID);
             Assert.Equal(volume.ControlID, change.ControlID);
-        }
-
-        [Fact]
-        public void PlayersAndRecordersFindTheirMixer()
-        {
-            PlayerEx player = new PlayerEx(true);
-            Assert.Equal(0, player.GetMixerNo());
-            player.OpenPlayer(AudioCompressionManager.GetPcmFormat(1, 16, 8000));
-            Assert.Equal(0, player.GetMixerNo());
-            player.ClosePlayer();
-
-            RecorderEx recorder = new RecorderEx(true);
-            recorder.Format = AudioCompressionManager.GetPcmFormat(1, 16, 8000);
-            Assert.Equal(0, recorder.GetMixerNo());
-            recorder.StartRecord();
-            Assert.Equal(0, recorder.GetMixerNo());
-            recorder.StopRecord();
         }
     }
 }

@@ -28,12 +28,18 @@ namespace Dalretro.Audio.Tests
             {
                 if (started)
                     return;
-                Thread clicker = new Thread(ClickOk);
-                clicker.IsBackground = true;
-                clicker.Start();
+                StartClicker();
                 RuntimeHelpers.RunClassConstructor(typeof(AudioCompressionManager).TypeHandle);
                 started = true;
             }
+        }
+
+        /// <summary>Closes the reminder with OK once it shows, and keeps its title.</summary>
+        public static void StartClicker()
+        {
+            Thread clicker = new Thread(ClickOk);
+            clicker.IsBackground = true;
+            clicker.Start();
         }
 
         private static void ClickOk()

@@ -132,8 +132,10 @@ namespace Dalretro.Audio.Tests
         }
 
         [Fact]
-        public void ReverseReversesSamplesOf16And8Bits()
+        public void ReverseReversesWholeFramesOf16And8Bits()
         {
+            byte[] stereo = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, AudioCompressionManager.Reverse(AudioCompressionManager.GetPcmFormat(2, 16, 8000), stereo));
             byte[] pcm16 = { 1, 2, 3, 4, 5, 6 };
             Assert.Equal(new byte[] { 5, 6, 3, 4, 1, 2 }, AudioCompressionManager.Reverse(AudioCompressionManager.GetPcmFormat(1, 16, 8000), pcm16));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, pcm16);
