@@ -91,8 +91,8 @@ namespace Dalretro.Audio.Tests
             string output = PlayToFile();
             PlayerEx player = new PlayerEx(true);
             player.OpenPlayer(AudioCompressionManager.GetPcmFormat(2, 16, 8000));
-            for (int i = 0; i < 8; i++)
-                player.AddData(new byte[4000]);
+            player.AddData(new byte[96000]);
+            player.AddData(new byte[4000]);
             Thread.Sleep(200);
             player.PausePlay();
             long paused = player.GetPosition(TimeFormat.Milliseconds);

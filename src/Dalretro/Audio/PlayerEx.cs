@@ -512,7 +512,6 @@ namespace Dalretro.Audio
             hdrHandle.Free();
 
             state = DeviceState.Closed;
-            bufferData = new byte[0];
             handle = 0;
 
             que.Clear();
@@ -521,6 +520,7 @@ namespace Dalretro.Audio
         internal void StopAndReset()
         {
             que.Clear();
+            bufferData = new byte[0];
             ThrowOnError(AcmInterop.waveOutReset(handle));
 
             state = DeviceState.Stopped;
