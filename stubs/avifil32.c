@@ -275,8 +275,14 @@ EXPORT int AVIStreamSampleToTime(void *pavi, int sample)
     return s && s->rate ? (int)((int64_t)sample * s->scale * 1000 / s->rate) : -1;
 }
 
-/* Releases a stream, or, given a file handle, the file with its streams. */
-EXPORT int AVIStreamRelease(int handle)
+/* Releases a stream, whose format and data its file holds until AVIFileRelease. */
+EXPORT int AVIStreamRelease(void *pavi)
+{
+    return stream_of(pavi) ? 0 : AVIERR_BADHANDLE;
+}
+
+/* Releases a file with its streams. */
+EXPORT int AVIFileRelease(int handle)
 {
     avi_file *f = file_of(handle);
     if (!f)

@@ -584,6 +584,9 @@ namespace Dalretro.Audio
 
 		public void Close()
 		{
+			if (this.streamHeader.pbDst != System.IntPtr.Zero)
+				Dalretro.Audio.AcmInterop.acmStreamUnprepareHeader(this.streamHandle, ref this.streamHeader, 0);
+			this.FreeBuffers();
 			Dalretro.Audio.AcmInterop.acmStreamClose(this.streamHandle, 0);
 		}
 

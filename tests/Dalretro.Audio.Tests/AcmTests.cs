@@ -235,6 +235,8 @@ namespace Dalretro.Audio.Tests
             byte[] floats = AudioCompressionManager.Convert(AudioCompressionManager.GetPcmFormat(1, 16, 8000), float32, Audio.Sine16(1, 8000, 800, 10), false);
             short[] fromFloat = AudioCompressionManager.RecalculateData(float32, floats, 100);
             Assert.InRange(fromFloat.Max(), 11000, 12000);
+
+            Assert.Equal(3, AudioCompressionManager.RecalculateData(AudioCompressionManager.GetPcmFormat(1, 24, 8000), new byte[9], -1).Length);
         }
 
         [Fact]

@@ -199,6 +199,7 @@ namespace Dalretro.Audio
 
 			AcmInterop.acmFormatEnum(driver, ref format, acmFormatEnumCallbackProc, 
 				IntPtr.Zero, ACM_FORMATENUMF_WFORMATTAG);
+			Marshal.FreeHGlobal(ptrWaveFormatEx);
 		}
 
 		/// <summary> 
@@ -356,6 +357,8 @@ namespace Dalretro.Audio
 			fc.pwfxEnum = oldFormat;
 			fc.pszTitle = title;
 			int result = AcmInterop.acmFormatChoose(ref fc);
+			if (result != 0)
+				Marshal.FreeHGlobal(fc.pwfx);
 			string name = result == 0 ? fc.szFormatTag : "";
 			string details = result == 0 ? fc.szFormat : "";
 			IntPtr format = result == 0 ? fc.pwfx : IntPtr.Zero; 
@@ -478,8 +481,11 @@ namespace Dalretro.Audio
 			int sizeofFormat = ConversionConstants.InitialSize;
 			IntPtr ptrPcmFormat = Marshal.AllocHGlobal(sizeofFormat);
 			Marshal.WriteInt16(ptrPcmFormat, 0, formatTag);
-			ConversionConstants.ThrowIfError(AcmInterop.acmFormatSuggest(IntPtr.Zero, format, ptrPcmFormat,
-				sizeofFormat, ACM_FORMATSUGGESTF_WFORMATTAG), "The format is not supported.");
+			int err = AcmInterop.acmFormatSuggest(IntPtr.Zero, format, ptrPcmFormat,
+				sizeofFormat, ACM_FORMATSUGGESTF_WFORMATTAG);
+			if (err != 0)
+				Marshal.FreeHGlobal(ptrPcmFormat);
+			ConversionConstants.ThrowIfError(err, "The format is not supported.");
 			return ptrPcmFormat;
 		}
 
@@ -489,8 +495,11 @@ namespace Dalretro.Audio
 			int sizeofFormat = ConversionConstants.InitialSize;
 			IntPtr pcmFormat = Marshal.AllocHGlobal(sizeofFormat);
 			Marshal.WriteInt16(pcmFormat, 2, channels);
-			ConversionConstants.ThrowIfError(AcmInterop.acmFormatSuggest(IntPtr.Zero, format, pcmFormat,
-				sizeofFormat, ACM_FORMATSUGGESTF_NCHANNELS), "The number of channels is not supported.");
+			int err = AcmInterop.acmFormatSuggest(IntPtr.Zero, format, pcmFormat,
+				sizeofFormat, ACM_FORMATSUGGESTF_NCHANNELS);
+			if (err != 0)
+				Marshal.FreeHGlobal(pcmFormat);
+			ConversionConstants.ThrowIfError(err, "The number of channels is not supported.");
 			return pcmFormat;
 		}
 
@@ -525,6 +534,8 @@ namespace Dalretro.Audio
 				| (waveFormat.nSamplesPerSec == 0 ? 0 : ACM_FORMATENUMF_NSAMPLESPERSEC)
 				| (waveFormat.wBitsPerSample == 0 ? 0 : ACM_FORMATENUMF_WBITSPERSAMPLE);
 			AcmInterop.acmFormatEnum(0, ref format, formatEnum, hdl, flags);
+			hdl.Free();
+			Marshal.FreeHGlobal(ptrWaveFormatEx);
 			list.Sort();
 			return (FormatDetails[])list.ToArray(ConversionConstants.FormatDetailsType);
 		}
@@ -1131,12 +1142,12 @@ namespace Dalretro.Audio
 			}
 			finally
 			{
+				AcmInterop.acmStreamUnprepareHeader(hAcmStream, ref hAcmStreamHeader, 0);
 				handle.Free();
                 
 				if (hAcmStreamHeader.pbDst != IntPtr.Zero)
 					Marshal.FreeHGlobal(hAcmStreamHeader.pbDst);
 
-				AcmInterop.acmStreamUnprepareHeader(hAcmStream, ref hAcmStreamHeader, 0);
 				AcmInterop.acmStreamClose(hAcmStream, 0);
 			}
 		}
@@ -1184,7 +1195,7 @@ namespace Dalretro.Audio
 		private static short[] LoadWaveData(byte[] buffer)
 		{
 			short[] data = new short[buffer.Length / 2];
-			Buffer.BlockCopy(buffer, 0, data, 0, buffer.Length);
+			Buffer.BlockCopy(buffer, 0, data, 0, data.Length * 2);
 			return data;
 		}
 		private static short _GetSumValue(short[] data, int step, int ndx)
@@ -1233,7 +1244,8 @@ namespace Dalretro.Audio
 		/// <param name="persent">Must be greater than 0.</param>
 		public static void ChangeSpeed(string inFile, string outFile, int persent)
 		{
-			ChangeSpeed(File.OpenRead(inFile), File.Create(outFile), persent);
+			using (Stream inStream = File.OpenRead(inFile), outStream = File.Create(outFile))
+				ChangeSpeed(inStream, outStream, persent);
 		}
 
 		/// <summary>
@@ -1384,7 +1396,8 @@ namespace Dalretro.Audio
 		/// <param name="readSeconds">The seconds from starting point. can be int.MaxValue to read till the end of the file</param>
 		public static void Copy(string inFile, string outFile, int skipSeconds, int readSeconds)
 		{
-			Copy(File.OpenRead(inFile), File.Create(outFile), skipSeconds, readSeconds);
+			using (Stream inStream = File.OpenRead(inFile), outStream = File.Create(outFile))
+				Copy(inStream, outStream, skipSeconds, readSeconds);
 		}
 
 		/// <summary>
@@ -1482,11 +1495,18 @@ namespace Dalretro.Audio
 
 			Stream[] inStreams = new Stream[streamCount];
 
-			for (int i = 0; i < streamCount; i ++)
+			try
 			{
-				inStreams[i] = File.OpenRead(inFiles[i]);
+				for (int i = 0; i < streamCount; i ++)
+				{
+					inStreams[i] = File.OpenRead(inFiles[i]);
+				}
+				Mix(File.Create(outFile), inStreams);
 			}
-			Mix(File.Create(outFile), inStreams);
+			finally
+			{
+				CloseAll(inStreams);
+			}
 		}
 
 		/// <summary>
@@ -1615,7 +1635,8 @@ namespace Dalretro.Audio
 		/// <param name="fromSeconds">The seconds that are untouched.</param>
 		public static void Insert(string inFile, string outFile, int fromSeconds, byte[] insertData)
 		{
-			Insert(File.OpenRead(inFile), File.Create(outFile), fromSeconds, insertData);
+			using (Stream inStream = File.OpenRead(inFile), outStream = File.Create(outFile))
+				Insert(inStream, outStream, fromSeconds, insertData);
 		}
 
 		/// <summary>
@@ -1670,7 +1691,8 @@ namespace Dalretro.Audio
 		/// int.MaxValue to remove from the given position till the end of the file. </param>
 		public static void Remove(string inFile, string outFile, int fromSeconds, int duration)
 		{
-			Remove(File.OpenRead(inFile), File.Create(outFile), fromSeconds, duration);
+			using (Stream inStream = File.OpenRead(inFile), outStream = File.Create(outFile))
+				Remove(inStream, outStream, fromSeconds, duration);
 		}
 
 		/// <summary>
@@ -1685,12 +1707,27 @@ namespace Dalretro.Audio
 			Stream outStream = File.Create(outFile);
 			int filesCount = inFiles.Length;
 			Stream[] inStreams = new Stream[filesCount];
-			for (int i = 0; i < filesCount; i ++)
+			try
 			{
-				inStreams[i] = File.OpenRead(inFiles[i]);
-			}
+				for (int i = 0; i < filesCount; i ++)
+				{
+					inStreams[i] = File.OpenRead(inFiles[i]);
+				}
 
-			Join(outStream, inStreams);
+				Join(outStream, inStreams);
+			}
+			finally
+			{
+				outStream.Close();
+				CloseAll(inStreams);
+			}
+		}
+
+		private static void CloseAll(Stream[] streams)
+		{
+			foreach (Stream stream in streams)
+				if (stream != null)
+					stream.Close();
 		}
 
 		/// <summary>
@@ -1786,6 +1823,7 @@ namespace Dalretro.Audio
 			ArrayList list = new ArrayList();
 			GCHandle hdl = GCHandle.Alloc(list);
 			int res = AcmInterop.acmFormatTagEnum(driver, ref format, tagesEnum, hdl, 0);
+			hdl.Free();
 			list.Sort();
 			return (FormatTagDetails[])list.ToArray(ConversionConstants.FormatTagDetailsType);
 		}
@@ -1815,6 +1853,8 @@ namespace Dalretro.Audio
 			GCHandle hdl = GCHandle.Alloc(list);
 
 			AcmInterop.acmFormatEnum(driver, ref format, formatEnum, hdl, ACM_FORMATENUMF_WFORMATTAG);
+			hdl.Free();
+			Marshal.FreeHGlobal(ptrWaveFormatEx);
 			list.Sort();
 			return (FormatDetails[])list.ToArray(ConversionConstants.FormatDetailsType);
 		}
@@ -1836,6 +1876,7 @@ namespace Dalretro.Audio
 			ArrayList list = new ArrayList();
 			GCHandle hdl = GCHandle.Alloc(list);
 			AcmInterop.acmDriverEnum(driverEnum, hdl, 0);
+			hdl.Free();
 			list.Sort();
 			return (DriverDetails[])list.ToArray(ConversionConstants.DriverDetailsType);
 		}
@@ -1920,6 +1961,8 @@ namespace Dalretro.Audio
 			ArrayList list = new ArrayList();
 			GCHandle hdl = GCHandle.Alloc(list);
 			int res = AcmInterop.acmFormatEnum(0, ref fmt, compEnum, hdl, ACM_FORMATENUMF_CONVERT);
+			hdl.Free();
+			Marshal.FreeHGlobal(wfex);
 			list.Sort();
 			return (FormatDetails[])list.ToArray(ConversionConstants.FormatDetailsType);
 		}
@@ -1941,6 +1984,7 @@ namespace Dalretro.Audio
 			FormatDetails fd = pafd.GetFormatDetails(hadid);
 			fd.FormatHandle = ptr;
 			((ArrayList)dwInstance.Target).Add(fd);
+			pinWF.Free();
 			return proceed;
 		}
 

@@ -40,6 +40,8 @@ namespace Dalretro.Audio
 
             if (openErr != 0)
             {
+                AcmInterop.AVIFileExit();
+                MmioApi.MmioInstallIOProc(MmioApi.MmioStringToFourcc("MEY ", 16u), null, 0x20000);
                 throw new AviReaderException("Can not open AVI stream");
             }
 
@@ -60,10 +62,10 @@ namespace Dalretro.Audio
                 case MMIOM_READ:
                     byte[] buffer = new byte[lParam2];
                     this.BaseStream.Position = lpMMIOInfo.lDiskOffset;
-                    this.BaseStream.Read(buffer, 0, lParam2);
-                    Marshal.Copy(buffer, 0, new IntPtr(lParam1), lParam2);
-                    lpMMIOInfo.lDiskOffset += lParam2;
-                    return lParam2;
+                    int read = this.BaseStream.Read(buffer, 0, lParam2);
+                    Marshal.Copy(buffer, 0, new IntPtr(lParam1), read);
+                    lpMMIOInfo.lDiskOffset += read;
+                    return read;
                 case MMIOM_SEEK:
                     switch (lParam2)
                     {
@@ -74,7 +76,7 @@ namespace Dalretro.Audio
                             lpMMIOInfo.lDiskOffset += lParam1;
                             break;
                         case 2:
-                            lpMMIOInfo.lDiskOffset = ((int)this.BaseStream.Length - 1) - lParam1;
+                            lpMMIOInfo.lDiskOffset = (int)this.BaseStream.Length + lParam1;
                             break;
                     }
                     return lpMMIOInfo.lDiskOffset;
@@ -234,7 +236,9 @@ namespace Dalretro.Audio
         }
         public override void Close()
         {
-            AcmInterop.AVIStreamRelease(_mmioProc);
+            if (_audioExists)
+                AcmInterop.AVIStreamRelease(_pAVIStream);
+            AcmInterop.AVIFileRelease(_mmioProc);
             AcmInterop.AVIFileExit();
             //You must uninstall the IoProc by calling the mmioInstallIOProc function with the IoProc and NULL specified as the parameters
             MmioApi.MmioInstallIOProc(MmioApi.MmioStringToFourcc("MEY ", 16u), null, 0x20000);

@@ -85,7 +85,7 @@ namespace Dalretro.Audio
                             if (headerFormat != IntPtr.Zero)
                             {
                                 format = headerFormat;
-                                headerOffset = 0;
+                                headerOffset = currPos + i;
 
                                 return headerFormat;
                             }
@@ -149,7 +149,7 @@ namespace Dalretro.Audio
 
             int skipBytes =
                 AudioCompressionManager.SecondsToBytes(format,
-                skipSeconds) + headerOffset;
+                skipSeconds);
             return ReadDataInBytes(skipBytes);
         }
 
