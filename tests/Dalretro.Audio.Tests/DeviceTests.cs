@@ -174,6 +174,13 @@ namespace Dalretro.Audio.Tests
             byte[] all = recorded.ToArray();
             Assert.Equal(heard, all.Take(heard.Length).ToArray());
             Assert.True(all.Skip(heard.Length).All(b => b == 0));
+
+            recorder.StartRecord();
+            recorder.StopRecord();
+            recorder.StartRecord(); // before the window hears of the close
+            recorder.StopRecord();
+            Assert.True(Audio.Pump(() => events.Count == 6));
+            Assert.Equal(new[] { "open", "close", "open", "open", "close", "close" }, events.ToArray());
         }
 
         [Fact]
@@ -192,6 +199,17 @@ namespace Dalretro.Audio.Tests
             Assert.True(recorder.GetPosition(TimeFormat.Milliseconds) >= 500);
             recorder.StopRecord();
             Assert.True(closed);
+
+            MemoryStream mp3 = new MemoryStream();
+            recorder = new RecorderEx(true);
+            recorder.Data += (s, e) => { lock (mp3) mp3.Write(e.Data, 0, e.Data.Length); };
+            recorder.Format = AudioCompressionManager.GetMp3Format(1, 32, 22050);
+            recorder.StartRecord();
+            Assert.True(Audio.Pump(() => { lock (mp3) return mp3.Length >= 2000; }));
+            recorder.StopRecord();
+            WaveFormat wf = AudioCompressionManager.GetWaveFormat(new Mp3Reader(new MemoryStream(mp3.ToArray())).ReadFormat());
+            Assert.Equal(AudioCompressionManager.MpegLayer3FormatTag, wf.wFormatTag);
+            Assert.Equal(22050, wf.nSamplesPerSec);
         }
     }
 }

@@ -105,9 +105,10 @@ namespace Dalretro.Audio.Tests
             return ms.ToArray();
         }
 
+        /// <summary>A new file's path with a space in its name, as users' paths often have.</summary>
         public static string TempFile(string extension)
         {
-            return Path.Combine(Path.GetTempPath(), "dalretro-" + Guid.NewGuid().ToString("N") + extension);
+            return Path.Combine(Path.GetTempPath(), "dalretro " + Guid.NewGuid().ToString("N") + extension);
         }
 
         public static string WriteWav(byte[] format, byte[] data)

@@ -44,7 +44,7 @@ namespace Dalretro.Audio
         /// <returns></returns>
         public int Pause()
         {
-            return AcmInterop.mciSendString(AudioCompressionManager.PauseSongCommand + fileName,
+            return AcmInterop.mciSendString(AudioCompressionManager.PauseSongCommand + "\"" + fileName + "\"",
                 null, 0, 0);
         }
 
@@ -59,7 +59,7 @@ namespace Dalretro.Audio
             ret = AcmInterop.mciSendString("play \"" + fileName + "\"",
                 null, 0, 0);
 
-            ret = AcmInterop.mciSendString(AudioCompressionManager.PlaySongCommand + fileName, null, 0, 0);
+            ret = AcmInterop.mciSendString(AudioCompressionManager.PlaySongCommand + "\"" + fileName + "\"", null, 0, 0);
 
             return ret;
         }
@@ -70,7 +70,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Stop()
         {
-            return AcmInterop.mciSendString(AudioCompressionManager.StopSongCommand + fileName, null, 0, 0);
+            return AcmInterop.mciSendString(AudioCompressionManager.StopSongCommand + "\"" + fileName + "\"", null, 0, 0);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Close()
         {
-            int ret = AcmInterop.mciSendString(AudioCompressionManager.CloseSongCommand + fileName,
+            int ret = AcmInterop.mciSendString(AudioCompressionManager.CloseSongCommand + "\"" + fileName + "\"",
                 null, 0, 0);
             return ret;
         }
@@ -90,7 +90,7 @@ namespace Dalretro.Audio
         /// <returns>Error code.</returns>
         public int Resume()
         {
-            return AcmInterop.mciSendString(AudioCompressionManager.ResumeSongCommand + fileName, null, 
+            return AcmInterop.mciSendString(AudioCompressionManager.ResumeSongCommand + "\"" + fileName + "\"", null, 
                 0, 0);
         }
 
@@ -106,7 +106,7 @@ namespace Dalretro.Audio
 
                 StringBuilder buffer = new StringBuilder(size);
 
-                AcmInterop.mciSendString("status " + fileName + @" devicename wait",
+                AcmInterop.mciSendString("status \"" + fileName + "\" devicename wait",
                     buffer, size, 0);
 
                 return buffer.ToString();
@@ -126,7 +126,7 @@ namespace Dalretro.Audio
                     int size = 128;
                     StringBuilder buffer = new StringBuilder(size);
 
-                    AcmInterop.mciSendString("status " + fileName + @" speed",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" speed",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());
@@ -138,7 +138,7 @@ namespace Dalretro.Audio
             }
             set
             {
-                string command = "set " + fileName + @" speed " + value;
+                string command = "set \"" + fileName + "\" speed " + value;
 
                 AcmInterop.mciSendString(command, null, 0, 0);
             }
@@ -157,7 +157,7 @@ namespace Dalretro.Audio
                     int size = 128;
                     StringBuilder buffer = new StringBuilder(size);
 
-                    AcmInterop.mciSendString("status " + fileName + @" volume",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" volume",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());
@@ -169,7 +169,7 @@ namespace Dalretro.Audio
             }
             set
             {
-                string command = "set " + fileName + @" volume " + value;
+                string command = "set \"" + fileName + "\" volume " + value;
 
                 AcmInterop.mciSendString(command, null, 0, 0);
             }
@@ -188,7 +188,7 @@ namespace Dalretro.Audio
                     int size = 128;
                     StringBuilder buffer = new StringBuilder(size);
 
-                    AcmInterop.mciSendString("status " + fileName + @" left volume",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" left volume",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());
@@ -200,7 +200,7 @@ namespace Dalretro.Audio
             }
             set
             {
-                string command = "set " + fileName + @" left volume " + value;
+                string command = "set \"" + fileName + "\" left volume " + value;
 
                 AcmInterop.mciSendString(command, null, 0, 0);
             }
@@ -219,7 +219,7 @@ namespace Dalretro.Audio
                     int size = 128;
                     StringBuilder buffer = new StringBuilder(size);
 
-                    AcmInterop.mciSendString("status " + fileName + @" right volume",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" right volume",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());
@@ -231,7 +231,7 @@ namespace Dalretro.Audio
             }
             set
             {
-                string command = "set " + fileName + @" right volume " + value;
+                string command = "set \"" + fileName + "\" right volume " + value;
 
                 AcmInterop.mciSendString(command, null, 0, 0);
             }
@@ -253,7 +253,7 @@ namespace Dalretro.Audio
                     AcmInterop.mciSendString("set wave time format ms",
                         null, 0, 0);
 
-                    AcmInterop.mciSendString("status " + fileName + @" position",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" position",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());
@@ -273,10 +273,10 @@ namespace Dalretro.Audio
         public int ChangePosition(int mS)
         {
             if (IsPlaying)
-                return AcmInterop.mciSendString("play " + fileName + @" from " + mS,
+                return AcmInterop.mciSendString("play \"" + fileName + "\" from " + mS,
                 null, 0, 0);
             else
-                return AcmInterop.mciSendString("set " + fileName + @" position " + mS, 
+                return AcmInterop.mciSendString("set \"" + fileName + "\" position " + mS, 
                     null, 0, 0);
         }
 
@@ -303,7 +303,7 @@ namespace Dalretro.Audio
                 int size = 128;
                 StringBuilder buffer = new StringBuilder(size);
 
-                AcmInterop.mciSendString("status " + fileName + @" mode",
+                AcmInterop.mciSendString("status \"" + fileName + "\" mode",
                     buffer, size, 0);
 
                 return buffer.ToString();
@@ -334,7 +334,7 @@ namespace Dalretro.Audio
                     int size = 128;
                     StringBuilder buffer = new StringBuilder(size);
 
-                    AcmInterop.mciSendString("status " + fileName + @" length",
+                    AcmInterop.mciSendString("status \"" + fileName + "\" length",
                         buffer, size, 0);
 
                     return int.Parse(buffer.ToString());

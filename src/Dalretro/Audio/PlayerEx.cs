@@ -282,13 +282,14 @@ namespace Dalretro.Audio
             if (State == DeviceState.Closed)
                 return;
 
-            for (int i = 0; i < hdr.Length; i++)
-            {
-                if (((hdr[i].dwFlags & 1) == 1) || (hdr[i].dwFlags == 2))
+            lock (que)
+                for (int i = 0; i < hdr.Length; i++)
                 {
-                    SendData(i);
+                    if (((hdr[i].dwFlags & 1) == 1) || (hdr[i].dwFlags == 2))
+                    {
+                        SendData(i);
+                    }
                 }
-            }
         }
 
         private void SendData(int i)
@@ -357,7 +358,8 @@ namespace Dalretro.Audio
                 AudioCompressionManager.
                 MixBuffers(wf.wBitsPerSample == 8, temp);
 
-            que.Enqueue(mixer);
+            lock (que)
+                que.Enqueue(mixer);
 
             SendDataInQue();
         }
@@ -374,7 +376,8 @@ namespace Dalretro.Audio
             byte[] convertedData = (!useAcm) ? data :
                 converter.Convert(data);
 
-            que.Enqueue(convertedData);
+            lock (que)
+                que.Enqueue(convertedData);
 
             SendDataInQue();
         }
@@ -519,8 +522,11 @@ namespace Dalretro.Audio
 
         internal void StopAndReset()
         {
-            que.Clear();
-            bufferData = new byte[0];
+            lock (que)
+            {
+                que.Clear();
+                bufferData = new byte[0];
+            }
             ThrowOnError(AcmInterop.waveOutReset(handle));
 
             state = DeviceState.Stopped;

@@ -32,7 +32,7 @@ namespace Dalretro.Audio
 
 		private bool noWindow;
 
-		// The headers stay at one address while the device holds them.
+		// The headers stay at one address while the device holds them, until it is closed.
 		private AcmInterop.WaveHdr[] headers = new AcmInterop.WaveHdr[3];
 		private GCHandle hBuffer1;
 		private ref AcmInterop.WaveHdr pHdr1 { get { return ref headers[0]; } }
@@ -44,6 +44,7 @@ namespace Dalretro.Audio
 		private int buffersize;
 
 		private GCHandle hHeader1, hHeader2, hHeader3;
+		private GCHandle dwUser;
 		private int deviceHandle;
 
 		private int bufferSize = DEFAULT_BUFFER_SIZE;
@@ -81,11 +82,6 @@ namespace Dalretro.Audio
 		/// <param name="noWindow">true to receive device notifications through a callback function instead of a window.</param>
 		public RecorderEx(bool noWindow)
 		{
-			// 
-			// Buffers configuration
-			// 
-			hBuffer1 = GCHandle.Alloc(headers,GCHandleType.Pinned);
-
 			isClosed = false; 
 			state = DeviceState.Closed;
 
@@ -189,6 +185,15 @@ namespace Dalretro.Audio
 		{
 			this.state = DeviceState.Closed;
 
+			// The device that StopRecord closed holds the headers no longer, and needs no converter.
+			if (isClosed && hBuffer1.IsAllocated)
+			{
+				hBuffer1.Free();
+				if (acmInput != null)
+					acmInput.Close();
+				acmInput = null;
+			}
+
 			if (this.closeHandler != null) 
 				closeHandler(this, EventArgs.Empty);
 		}
@@ -236,7 +241,9 @@ namespace Dalretro.Audio
 
 				WaveFormat waveFormat = AudioCompressionManager.GetWaveFormat (pFormat);
 
-				this.needConvert = false;
+				this.needConvert = waveFormat.wFormatTag != 1 && waveFormat.wFormatTag != -2;
+				if (this.needConvert)
+					this.compatibleFormat = AudioCompressionManager.GetCompatibleFormat(pFormat, AudioCompressionManager.PcmFormatTag);
 			}
 		}
 
@@ -249,6 +256,16 @@ namespace Dalretro.Audio
 			{			
 				acmInput.Close ();
 			}
+		}
+
+		/// <summary>
+		/// Stops a recording that is still in progress.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && deviceHandle != 0)
+				StopRecord();
+			base.Dispose(disposing);
 		}
 
 		/// <summary>
@@ -279,6 +296,8 @@ namespace Dalretro.Audio
 			hHeader3.Free();
 
 			CheckResult (AcmInterop.waveInClose(deviceHandle));
+			if (dwUser.IsAllocated)
+				dwUser.Free();
 
 			this.deviceHandle = 0;
 
@@ -366,7 +385,7 @@ namespace Dalretro.Audio
 		/// </summary>
 		public void StartRecord()
 		{
-			if (state == DeviceState.Closed)
+			if (deviceHandle == 0)
 			{
 				IntPtr format = this.needConvert ? this.compatibleFormat : this.pFormat;
 				if (needConvert && acmInput == null)
@@ -376,14 +395,11 @@ namespace Dalretro.Audio
 
 				isClosed = false;
 
-				hHeader1 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
-				hHeader2 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
-				hHeader3 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
-
 				// Open WaveIn device 
 				if (noWindow)
 				{
-					GCHandle dwUser = GCHandle.Alloc (this);
+					if (! dwUser.IsAllocated)
+						dwUser = GCHandle.Alloc (this);
 
 					waveInProcDelegate = new AcmInterop.waveInProc(WaveInCallback);
 
@@ -408,6 +424,15 @@ namespace Dalretro.Audio
 						waveInEvent.Handle, IntPtr.Zero, mode));
 
 				}
+
+				// 
+				// Buffers configuration
+				// 
+				if (! hBuffer1.IsAllocated)
+					hBuffer1 = GCHandle.Alloc(headers,GCHandleType.Pinned);
+				hHeader1 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
+				hHeader2 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
+				hHeader3 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
 
 				this.OnOpen();
 
