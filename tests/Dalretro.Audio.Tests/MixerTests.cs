@@ -29,6 +29,8 @@ namespace Dalretro.Audio.Tests
             Assert.Equal(1, waveIn.Sources[0].Channels);
             MixerListControl mux = Assert.IsType<MixerListControl>(waveIn.Controls.Single());
             Assert.Equal(new[] { "Microphone", "Line In" }, mux.ListTexts.Select(t => t.szName).ToArray());
+            mux.Value = 1;
+            Assert.Equal(1, mux.Value);
 
             MixerException e = Assert.Throws<MixerException>(() => mixer.GetDestination(5));
             Assert.Equal(1024, e.ErrorCode);

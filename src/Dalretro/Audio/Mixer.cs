@@ -96,6 +96,7 @@ namespace Dalretro.Audio
                 (uint)index,
                 ref caps,
                 ConversionConstants.MixerCapsSize);
+            ThrowIfError(err);
 
             return caps;
         }
@@ -124,6 +125,10 @@ namespace Dalretro.Audio
             }
             set
             {
+                if (this.mix_id != 0)
+                    AcmInterop.mixerClose(this.mix_id);
+                if (this.nativeMixer != null)
+                    this.nativeMixer.DestroyHandle();
                 mix_no = value;
                 mixerCaps = new AcmInterop.MIXERCAPS();
                 AcmInterop.mixerGetDevCaps((uint)mix_no,
@@ -133,8 +138,23 @@ namespace Dalretro.Audio
 
                 this.nativeMixer = new NativeMixer();
                 nativeMixer.ControlChange += new ControlChangeEventHandler(nativeMixer_ControlChange);
-                int err = AcmInterop.mixerOpen(ref this.mix_id, this.mix_no, nativeMixer.Handle, IntPtr.Zero, CALLBACK_WINDOW | MIXER_OBJECTF_HANDLE);
+                ThrowIfError(AcmInterop.mixerOpen(ref this.mix_id, this.mix_no, nativeMixer.Handle, IntPtr.Zero, CALLBACK_WINDOW | MIXER_OBJECTF_HANDLE));
             }
+        }
+
+        /// <summary>
+        /// Closes the mixer and the window that hears its control changes.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (this.mix_id != 0)
+                    AcmInterop.mixerClose(this.mix_id);
+                if (this.nativeMixer != null)
+                    this.nativeMixer.DestroyHandle();
+            }
+            base.Dispose(disposing);
         }
 
         public string MixerName

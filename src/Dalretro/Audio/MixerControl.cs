@@ -58,6 +58,8 @@ namespace Dalretro.Audio
             int err = AcmInterop.mixerSetControlDetails(MixerID,
                 ref details,
                 MIXER_SETCONTROLDETAILSF_VALUE);
+            Marshal.FreeHGlobal(details.paDetails);
+            Mixer.ThrowIfError(err);
         }
 
         protected virtual int GetValue()
@@ -67,6 +69,8 @@ namespace Dalretro.Audio
                 ref details,
                 MIXER_GETCONTROLDETAILSF_VALUE);
             int value = Marshal.ReadInt32(details.paDetails);
+            Marshal.FreeHGlobal(details.paDetails);
+            Mixer.ThrowIfError(err);
             return value;
         }
 

@@ -38,6 +38,8 @@ namespace Dalretro.Audio
                 {
                     res[i] = Marshal.ReadInt32((IntPtr)d.paDetails, i * 4);
                 }
+                Marshal.FreeHGlobal(d.paDetails);
+                Mixer.ThrowIfError(gcdv_err);
                 return res;
             }
             set
@@ -55,6 +57,8 @@ namespace Dalretro.Audio
                         }
                     }
                     int err = AcmInterop.mixerSetControlDetails(MixerID, ref d, MIXER_SETCONTROLDETAILSF_VALUE);
+                    Marshal.FreeHGlobal(d.paDetails);
+                    Mixer.ThrowIfError(err);
                 }
             }
         }

@@ -111,6 +111,7 @@ namespace Dalretro.Audio
                         }
                         finally
                         {
+                            Marshal.FreeHGlobal(pmxctrl);
                         }
                     }
                 }

@@ -17,18 +17,26 @@ namespace Dalretro.Audio
         protected override int GetValue()
         {
             AcmInterop.MIXERCONTROLDETAILS details = GetMixerControlDetailsItems();
-            int err = AcmInterop.mixerGetControlDetails(MixerID,
-                ref details,
-                MIXER_GETCONTROLDETAILSF_VALUE);
-            for (int i = 0; i < details.cMultipleItems; i++)
+            try
             {
-                int value = Marshal.ReadInt32(details.paDetails, i * 4);
-                if (value != 0)
+                int err = AcmInterop.mixerGetControlDetails(MixerID,
+                    ref details,
+                    MIXER_GETCONTROLDETAILSF_VALUE);
+                Mixer.ThrowIfError(err);
+                for (int i = 0; i < details.cMultipleItems; i++)
                 {
-                    return i;
+                    int value = Marshal.ReadInt32(details.paDetails, i * 4);
+                    if (value != 0)
+                    {
+                        return i;
+                    }
                 }
+                return -1;
             }
-            return -1;
+            finally
+            {
+                Marshal.FreeHGlobal(details.paDetails);
+            }
         }
 
         private AcmInterop.MIXERCONTROLDETAILS GetMixerControlDetailsList()
@@ -66,6 +74,7 @@ namespace Dalretro.Audio
                         Marshal.PtrToStructure((IntPtr)((IntPtr)details.paDetails + (i * (int)details.cbDetails)), typeof(AcmInterop.MIXERCONTROLDETAILS_LISTTEXT));
                     listTxts[i] = listTxt;
                 }
+                Marshal.FreeHGlobal(details.paDetails);
                 return listTxts;
             }
         }
@@ -80,6 +89,8 @@ namespace Dalretro.Audio
             int err = AcmInterop.mixerSetControlDetails(MixerID,
                 ref details,
                 MIXER_OBJECTF_HANDLE);
+            Marshal.FreeHGlobal(details.paDetails);
+            Mixer.ThrowIfError(err);
         }
 
 

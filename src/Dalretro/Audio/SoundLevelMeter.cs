@@ -54,7 +54,7 @@ namespace Dalretro.Audio
 			int height = rect.Height;
 			int halfH = height / 2;
 
-			if (buffer.Length == 0)
+			if (buffer.Length < 2)
 			{
 				DrawLine (g, pen, rect.Width, halfH);
 			}
@@ -86,7 +86,7 @@ namespace Dalretro.Audio
 
 				g.DrawLines(pen, points);
 			}
-
+			pen.Dispose();
 		}	
 
 		private void DrawLine(Graphics g, Pen pen, int w, int h)
