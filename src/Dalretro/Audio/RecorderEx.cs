@@ -185,10 +185,13 @@ namespace Dalretro.Audio
 		{
 			this.state = DeviceState.Closed;
 
-			// The device that StopRecord closed holds the headers no longer, and needs no converter.
+			// The device that StopRecord closed has handed back its buffers: their data has been received.
 			if (isClosed && hBuffer1.IsAllocated)
 			{
 				hBuffer1.Free();
+				hHeader1.Free();
+				hHeader2.Free();
+				hHeader3.Free();
 				if (acmInput != null)
 					acmInput.Close();
 				acmInput = null;
@@ -283,17 +286,11 @@ namespace Dalretro.Audio
 			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr1, 
 				Conversion.ConversionConstants.WaveHdrSize));
 
-			hHeader1.Free();
-
 			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr2, 
 				Conversion.ConversionConstants.WaveHdrSize));
 
-			hHeader2.Free();
-
 			CheckResult (AcmInterop.waveInUnprepareHeader(deviceHandle, ref pHdr3, 
 				Conversion.ConversionConstants.WaveHdrSize));
-
-			hHeader3.Free();
 
 			CheckResult (AcmInterop.waveInClose(deviceHandle));
 			if (dwUser.IsAllocated)
@@ -428,7 +425,13 @@ namespace Dalretro.Audio
 				// 
 				// Buffers configuration
 				// 
-				if (! hBuffer1.IsAllocated)
+				if (hBuffer1.IsAllocated) // the close of the last recording is still on its way
+				{
+					hHeader1.Free();
+					hHeader2.Free();
+					hHeader3.Free();
+				}
+				else
 					hBuffer1 = GCHandle.Alloc(headers,GCHandleType.Pinned);
 				hHeader1 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
 				hHeader2 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
