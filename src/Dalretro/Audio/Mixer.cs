@@ -127,8 +127,6 @@ namespace Dalretro.Audio
             {
                 if (this.mix_id != 0)
                     AcmInterop.mixerClose(this.mix_id);
-                if (this.nativeMixer != null)
-                    this.nativeMixer.DestroyHandle();
                 mix_no = value;
                 mixerCaps = new AcmInterop.MIXERCAPS();
                 AcmInterop.mixerGetDevCaps((uint)mix_no,
@@ -136,24 +134,22 @@ namespace Dalretro.Audio
                     ConversionConstants.MixerCapsSize);
                 mix_name = mixerCaps.szPname;
 
-                this.nativeMixer = new NativeMixer();
-                nativeMixer.ControlChange += new ControlChangeEventHandler(nativeMixer_ControlChange);
+                if (this.nativeMixer == null)
+                {
+                    this.nativeMixer = new NativeMixer();
+                    nativeMixer.ControlChange += new ControlChangeEventHandler(nativeMixer_ControlChange);
+                }
                 ThrowIfError(AcmInterop.mixerOpen(ref this.mix_id, this.mix_no, nativeMixer.Handle, IntPtr.Zero, CALLBACK_WINDOW | MIXER_OBJECTF_HANDLE));
             }
         }
 
         /// <summary>
-        /// Closes the mixer and the window that hears its control changes.
+        /// Closes the mixer.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                if (this.mix_id != 0)
-                    AcmInterop.mixerClose(this.mix_id);
-                if (this.nativeMixer != null)
-                    this.nativeMixer.DestroyHandle();
-            }
+            if (disposing && this.mix_id != 0)
+                AcmInterop.mixerClose(this.mix_id);
             base.Dispose(disposing);
         }
 
