@@ -585,7 +585,10 @@ namespace Dalretro.Audio
 		public void Close()
 		{
 			if (this.streamHeader.pbDst != System.IntPtr.Zero)
+			{
+				this.streamHeader.cbSrcLength = this.bufferSize; // the length that was prepared
 				Dalretro.Audio.AcmInterop.acmStreamUnprepareHeader(this.streamHandle, ref this.streamHeader, 0);
+			}
 			this.FreeBuffers();
 			Dalretro.Audio.AcmInterop.acmStreamClose(this.streamHandle, 0);
 		}
