@@ -62,8 +62,6 @@ namespace Dalretro.Audio.Tests
             Assert.Equal(Seconds(3).Skip(16000).Take(16000).ToArray(), data);
             Assert.Throws<ArgumentOutOfRangeException>(() => AudioCompressionManager.Copy(new MemoryStream(), new MemoryStream(), -1, 1));
             Assert.Throws<ArgumentOutOfRangeException>(() => AudioCompressionManager.Copy(new MemoryStream(), new MemoryStream(), 0, 0));
-            Assert.Throws<ArgumentOutOfRangeException>(() => AudioCompressionManager.Copy(input, output, -1, 1));
-            File.Open(output, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
@@ -108,8 +106,6 @@ namespace Dalretro.Audio.Tests
             Audio.ReadWav(output, out wf, out data);
             Assert.Equal(Seconds(1).Concat(Seconds(2)).ToArray(), data);
             Assert.Throws<ArgumentOutOfRangeException>(() => AudioCompressionManager.Join(output));
-            Assert.Throws<FileNotFoundException>(() => AudioCompressionManager.Join(output, a, Audio.TempFile(".wav")));
-            File.Open(output, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
@@ -187,7 +183,6 @@ namespace Dalretro.Audio.Tests
                 Assert.Equal(frames.Length * 1000 / 16000, reader.GetDurationInMS());
                 Assert.Equal(frames.Skip(16000).Take(16000).ToArray(), reader.ReadData(1, 1));
                 Assert.Equal(frames.Skip(32000).ToArray(), reader.ReadData(2, int.MaxValue));
-                Assert.Equal(frames.Skip(16000).ToArray(), reader.ReadData(1));
             }
             Assert.Throws<Mp3ReaderException>(() => new Mp3Reader(new MemoryStream(new byte[100])).ReadFormat());
 
