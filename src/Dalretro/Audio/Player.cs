@@ -357,7 +357,7 @@ namespace Dalretro.Audio
 
             StringBuilder buffer = new StringBuilder(size);
 
-            AcmInterop.acmGetErrorText(err, buffer, size);
+            AcmInterop.waveOutGetErrorText(err, buffer, size);
 
             return buffer.ToString();
         }
