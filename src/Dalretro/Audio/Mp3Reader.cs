@@ -19,8 +19,8 @@ namespace Dalretro.Audio
         {
         }
 
-        // Table for Mpeg V1 samplerate (mp3)
-        // tabsel_123[protection_Bit][bitrate][sampling_frequency]
+        // Bit rates in kbit/s
+        // tabsel_123[lsf][layer][bitrate index]
         static short[,,] tabsel_123 =
             new short[,,]
             {
@@ -33,8 +33,8 @@ namespace Dalretro.Audio
                  {0,8, 16,24, 32, 40, 48, 56, 64, 80, 96,112,128,144,160}},
             };
 
-        // Table for Mpeg Version 2 samplerate (mp3)
-        // s_freq[sampling_frequency]
+        // Sample rates of MPEG 2.5, (reserved), MPEG 2 and MPEG 1
+        // s_freq[version][sampling frequency index]
         static int[,] s_freq =
             new int[,] 
             { 	
@@ -79,7 +79,7 @@ namespace Dalretro.Audio
 
                     for (int i = 0; i < bytes.Length - 3; i++)
                     {
-                        if (AreEqual(bytes, i))
+                        if (IsFrameHeader(bytes, i))
                         {
                             headerFormat = CreateFormat(bytes, i);
                             if (headerFormat != IntPtr.Zero)
@@ -101,35 +101,33 @@ namespace Dalretro.Audio
 
         }
 
-        private static bool AreEqual(byte[] bytes, int startIndex)
+        private static bool IsFrameHeader(byte[] bytes, int startIndex)
         {
-            bool isEqual = (bytes[startIndex] == 0xff && (bytes[1 + startIndex] & 0xe0) == 0xe0 && (bytes[2 + startIndex] & 0xF0) != 0xF0);
-
-            return isEqual;
+            return (bytes[startIndex] == 0xff && (bytes[1 + startIndex] & 0xe0) == 0xe0 && (bytes[2 + startIndex] & 0xF0) != 0xF0);
         }
 
         private static IntPtr CreateFormat(byte[] bytes, int startIndex)
         {
             try
             {
-                int layer, samplesPerSecondIndex;
+                int channelMode, layer;
 
-                layer = (bytes[3 + startIndex] >> 6) & 0x3;
-                short channelsMode = (short)((layer == 3) ? 1 : 2);
+                channelMode = (bytes[3 + startIndex] >> 6) & 0x3;
+                short channels = (short)((channelMode == 3) ? 1 : 2);
 
-                int bitrateIndex = ((int)bytes[1 + startIndex] >> 3) & 0x3;
-                int lsf = (bitrateIndex == 3) ? 0 : 1;
+                int version = (bytes[1 + startIndex] >> 3) & 0x3;
+                int lsf = (version == 3) ? 0 : 1;
 
-                samplesPerSecondIndex = (((byte)bytes[1 + startIndex]) >> 1) & 0x3;
-                int bitrate = (((byte)bytes[2 + startIndex]) >> 4) & 0xf;
+                layer = (bytes[1 + startIndex] >> 1) & 0x3;
+                int bitrateIndex = (bytes[2 + startIndex] >> 4) & 0xf;
 
-                short averageBytesPerSec = tabsel_123[lsf, 3 - samplesPerSecondIndex, bitrate];
+                short kbps = tabsel_123[lsf, 3 - layer, bitrateIndex];
 
-                int index = ((bytes[2 + startIndex] >> 2) & 0x3);
-                int samplesPerSecond = s_freq[bitrateIndex, index];
+                int samplesPerSecondIndex = ((bytes[2 + startIndex] >> 2) & 0x3);
+                int samplesPerSecond = s_freq[version, samplesPerSecondIndex];
 
-                return AudioCompressionManager.GetMp3Format(channelsMode,
-                    averageBytesPerSec, samplesPerSecond);
+                return AudioCompressionManager.GetMp3Format(channels,
+                    kbps, samplesPerSecond);
             }
             catch (IndexOutOfRangeException e)
             {
@@ -213,7 +211,7 @@ namespace Dalretro.Audio
         /// <returns>Audio data.</returns>
         public override byte[] ReadDataInBytes(int skipBytes, int readBytes)
         {
-            IntPtr format = ReadFormat();
+            ReadFormat();
 
             skipBytes += headerOffset;
 
@@ -241,7 +239,7 @@ namespace Dalretro.Audio
         /// <returns>The length in bytes of the audio data contained in this source.</returns>
         public override int GetLengthInBytes()
         {
-            IntPtr format = ReadFormat();
+            ReadFormat();
             return (int)(BaseStream.Length - headerOffset);
         }
 
