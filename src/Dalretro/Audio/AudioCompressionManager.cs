@@ -429,7 +429,7 @@ namespace Dalretro.Audio
 					int step = mnDecoded.Length / (pcmResult.Length * 2);
 					step = step == 0 ? 1 : step;
 					for (int i = 0; i < pcmResult.Length; i ++)
-						pcmResult[i] = _GetSumValue(mnDecoded, step, i);
+						pcmResult[i] = GetSumValue(mnDecoded, step, i);
 				}
 				else
 				{
@@ -448,7 +448,7 @@ namespace Dalretro.Audio
 					int step = bytesSingleChannled.Length / (pcmResult.Length * 2);
 					step = step == 0 ? 1 : step;
 					for (int i = 0; i < pcmResult.Length; i ++)
-						pcmResult[i] = _GetSumValue(mnDecoded, step, i);
+						pcmResult[i] = GetSumValue(mnDecoded, step, i);
 				}
 			}
 			else if (wfx.wBitsPerSample == 8) // 8 bit
@@ -456,7 +456,7 @@ namespace Dalretro.Audio
 				int step = pcmData.Length / length;
 				step = step == 0 ? 1 : step;
 				for (int i = 0; i < pcmResult.Length; i ++)
-					pcmResult[i] = (short)(_GetSumValue(pcmData, step, i) * 256);
+					pcmResult[i] = (short)(GetSumValue(pcmData, step, i) * 256);
 			}
 			else // Hight quality
 			{
@@ -465,7 +465,7 @@ namespace Dalretro.Audio
 				step = step == 0 ? 1 : step;
 
 				for (int i = 0; i < pcmResult.Length; i ++)
-					pcmResult[i] = _GetSumValue(mnDecoded, step, i);
+					pcmResult[i] = GetSumValue(mnDecoded, step, i);
 			}
 			return pcmResult;
 		}
@@ -491,7 +491,6 @@ namespace Dalretro.Audio
 
 		private static IntPtr GetFormatWithNewChannels(IntPtr format, short channels)
 		{
-			WaveFormat wf = GetWaveFormat(format);
 			int sizeofFormat = ConversionConstants.InitialSize;
 			IntPtr pcmFormat = Marshal.AllocHGlobal(sizeofFormat);
 			Marshal.WriteInt16(pcmFormat, 2, channels);
@@ -561,7 +560,7 @@ namespace Dalretro.Audio
 		/// <param name="samplesPerSec">Sample rate, for example 44100 (CD Audio).</param>
 		public static IntPtr GetFloat32Format(short channels, int samplesPerSec)
 		{
-			return CreateExtensibleFormat(channels, (short)32, samplesPerSec, false);
+			return CreateExtensibleFormat(channels, 32, samplesPerSec, false);
 		}
 
 		private static IntPtr CreateExtensibleFormat(short channels, short bitsPerSample, int samplesPerSec, bool isPcm)
@@ -583,12 +582,11 @@ namespace Dalretro.Audio
 		private static IntPtr CreatePcmFormat(short channels, short bitsPerSample, int samplesPerSec)
 		{
 			WaveFormat wePcmWaveFormat = new WaveFormat();
-			wePcmWaveFormat.nChannels = (short)channels;
-			wePcmWaveFormat.wBitsPerSample = (short)bitsPerSample;
+			wePcmWaveFormat.nChannels = channels;
+			wePcmWaveFormat.wBitsPerSample = bitsPerSample;
 			wePcmWaveFormat.wFormatTag = PcmFormatTag;
-			wePcmWaveFormat.nSamplesPerSec = (int)samplesPerSec;
-			Type tpe = typeof(WaveFormat);
-			int sizeofFormat = Marshal.SizeOf(tpe);
+			wePcmWaveFormat.nSamplesPerSec = samplesPerSec;
+			int sizeofFormat = Marshal.SizeOf(typeof(WaveFormat));
 			wePcmWaveFormat.nBlockAlign = (short)(wePcmWaveFormat.nChannels * wePcmWaveFormat.wBitsPerSample / 8);
 			wePcmWaveFormat.nAvgBytesPerSec = wePcmWaveFormat.nBlockAlign * wePcmWaveFormat.nSamplesPerSec;
 			IntPtr ptrPcmFormat = Marshal.AllocHGlobal(sizeofFormat);
@@ -1103,7 +1101,7 @@ namespace Dalretro.Audio
 			IntPtr hAcmStream = IntPtr.Zero;
 			int flags = fastConversion ? 0 : ACM_STREAMOPENF_NONREALTIME;
 			ConversionConstants.ThrowIfError(AcmInterop.acmStreamOpen(ref hAcmStream, 0, oldFormat, newFormat, IntPtr.Zero,
-				(AcmInterop.acmStreamConvertCallback)null, IntPtr.Zero, flags), "The conversion stream can not be opened.");
+				null, IntPtr.Zero, flags), "The conversion stream can not be opened.");
 			AcmInterop.AcmStreamHeader hAcmStreamHeader = new AcmInterop.AcmStreamHeader();
 			
 			GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned); // prevent the source buffer from the garbage collector
@@ -1157,7 +1155,7 @@ namespace Dalretro.Audio
 			IntPtr hAcmStream = IntPtr.Zero;
 			int flags = fastConversion ? 0 : ACM_STREAMOPENF_NONREALTIME;
 			ConversionConstants.ThrowIfError(AcmInterop.acmStreamOpen(ref hAcmStream, 0, oldFormat, newFormat, IntPtr.Zero,
-				(AcmInterop.acmStreamConvertCallback)null, IntPtr.Zero, flags), "The conversion stream can not be opened.");
+				null, IntPtr.Zero, flags), "The conversion stream can not be opened.");
 			try
 			{
 				int cbSrcLength = len;
@@ -1178,7 +1176,7 @@ namespace Dalretro.Audio
 			return Convert(format, pcmFormat, buffer, true);
 		}
 
-		private static byte _GetSumValue(byte[] data, int step, int ndx)
+		private static byte GetSumValue(byte[] data, int step, int ndx)
 		{
 			int sum = 0;
 			int dataLen = data.Length;
@@ -1198,7 +1196,7 @@ namespace Dalretro.Audio
 			Buffer.BlockCopy(buffer, 0, data, 0, data.Length * 2);
 			return data;
 		}
-		private static short _GetSumValue(short[] data, int step, int ndx)
+		private static short GetSumValue(short[] data, int step, int ndx)
 		{
 			int sum = 0;
 			int dataLen = data.Length;
@@ -1296,7 +1294,7 @@ namespace Dalretro.Audio
 			return pcmResult;
 		}
 
-		private static byte[] _IncreaseVolume(byte[] data, int percent)
+		private static byte[] IncreaseVolume16Bit(byte[] data, int percent)
 		{
 			int len = data.Length / 2;
 			short[] samples = new short[len]; 
@@ -1312,7 +1310,7 @@ namespace Dalretro.Audio
 			return data;
 		}
 
-		private static byte[] _8_IncreaseVolume(byte[] data, int percent)
+		private static byte[] IncreaseVolume8Bit(byte[] data, int percent)
 		{
 			int dataLen =data.Length;
 
@@ -1382,7 +1380,7 @@ namespace Dalretro.Audio
 			if (wfx.wFormatTag != PcmFormatTag)
 				ConvertSamplesToPcmArray(ref ptrWF, ref data, ref wfx);
 
-			byte[] pcmResult = wfx.wBitsPerSample == 8 ? _8_IncreaseVolume(data, persent) : _IncreaseVolume(data, persent);
+			byte[] pcmResult = wfx.wBitsPerSample == 8 ? IncreaseVolume8Bit(data, persent) : IncreaseVolume16Bit(data, persent);
 			if (!wfx1.Equals(wfx))
 				pcmResult = Convert(ptrWF, format, pcmResult, false);
 			return pcmResult;
@@ -1554,20 +1552,19 @@ namespace Dalretro.Audio
 
 			WaveFormat oldFormat = AudioCompressionManager.GetWaveFormat(format);
 
-			IntPtr oldPointer = format;
 			bool mustConvert = oldFormat.wFormatTag != PcmFormatTag;
-			IntPtr pcmFormat = mustConvert ? GetCompatibleFormat(oldPointer, PcmFormatTag) : format;
+			IntPtr pcmFormat = mustConvert ? GetCompatibleFormat(format, PcmFormatTag) : format;
 
 			int lenData = data.Length;
 			byte[][] newData = new byte[lenData][];
 
 			for (int i = 0; i < lenData; i ++)
-				newData[i] = !mustConvert ? data[i] : Convert(oldPointer, pcmFormat, data[i], false);
+				newData[i] = !mustConvert ? data[i] : Convert(format, pcmFormat, data[i], false);
 
 			WaveFormat newFormat = AudioCompressionManager.GetWaveFormat(pcmFormat);
 			byte[] result = MixBuffers(newFormat.wBitsPerSample == 8, newData);
 
-			return !oldFormat.Equals(newFormat) ? Convert(pcmFormat, oldPointer, result, false) : result;
+			return !oldFormat.Equals(newFormat) ? Convert(pcmFormat, format, result, false) : result;
 		}
 
 		internal static int SecondsToBytes(WaveFormat wf, int seconds)
@@ -1592,7 +1589,7 @@ namespace Dalretro.Audio
 
 			WaveFormat wfx = GetWaveFormat(format);
 
-			long dataByteCount = (long)wfx.nAvgBytesPerSec * (long)milliseconds;
+			long dataByteCount = (long)wfx.nAvgBytesPerSec * milliseconds;
 			dataByteCount /= 1000;
 			dataByteCount /= wfx.nBlockAlign;
 			dataByteCount *= wfx.nBlockAlign;
@@ -1822,7 +1819,7 @@ namespace Dalretro.Audio
 			format.cbStruct = ConversionConstants.AcmFormatTagDetailsSize;
 			ArrayList list = new ArrayList();
 			GCHandle hdl = GCHandle.Alloc(list);
-			int res = AcmInterop.acmFormatTagEnum(driver, ref format, tagesEnum, hdl, 0);
+			AcmInterop.acmFormatTagEnum(driver, ref format, tagesEnum, hdl, 0);
 			hdl.Free();
 			list.Sort();
 			return (FormatTagDetails[])list.ToArray(ConversionConstants.FormatTagDetailsType);
@@ -1915,7 +1912,7 @@ namespace Dalretro.Audio
 			fmtDetails.dwFormatTag = wfx.wFormatTag;
 			fmtDetails.cbwfx = ConversionConstants.InitialSize;
 
-			int result = AcmInterop.acmFormatDetails(driver, ref fmtDetails, ACM_FORMATDETAILSF_FORMAT);
+			AcmInterop.acmFormatDetails(driver, ref fmtDetails, ACM_FORMATDETAILSF_FORMAT);
 			return fmtDetails.GetFormatDetails(driver);
 		}
 
@@ -1940,7 +1937,7 @@ namespace Dalretro.Audio
 			AcmInterop.AcmFormatTagDetails ftd = new AcmInterop.AcmFormatTagDetails();
 			ftd.cbStruct = ConversionConstants.AcmFormatTagDetailsSize;
 			ftd.dwFormatTag = formatTag;
-			int res = AcmInterop.acmFormatTagDetails(driver, ref ftd, ACM_FORMATTAGDETAILSF_FORMATTAG);
+			AcmInterop.acmFormatTagDetails(driver, ref ftd, ACM_FORMATTAGDETAILSF_FORMATTAG);
 			return ftd.GetFormatTagDetails(driver);
 		}
 
@@ -1960,7 +1957,7 @@ namespace Dalretro.Audio
 			fmt.cbwfx = ConversionConstants.InitialSize;
 			ArrayList list = new ArrayList();
 			GCHandle hdl = GCHandle.Alloc(list);
-			int res = AcmInterop.acmFormatEnum(0, ref fmt, compEnum, hdl, ACM_FORMATENUMF_CONVERT);
+			AcmInterop.acmFormatEnum(0, ref fmt, compEnum, hdl, ACM_FORMATENUMF_CONVERT);
 			hdl.Free();
 			Marshal.FreeHGlobal(wfex);
 			list.Sort();
@@ -1975,7 +1972,6 @@ namespace Dalretro.Audio
 		{
 			bool proceed = true;
 			IntPtr ptr = Marshal.AllocHGlobal(ConversionConstants.InitialSize);
-			GCHandle pinWF = GCHandle.Alloc(ptr, GCHandleType.Pinned);
 
 			byte[] data = new byte[ConversionConstants.InitialSize];
 			Marshal.Copy(pafd.pwfx, data, 0, ConversionConstants.InitialSize);
@@ -1984,7 +1980,6 @@ namespace Dalretro.Audio
 			FormatDetails fd = pafd.GetFormatDetails(hadid);
 			fd.FormatHandle = ptr;
 			((ArrayList)dwInstance.Target).Add(fd);
-			pinWF.Free();
 			return proceed;
 		}
 
@@ -2141,7 +2136,7 @@ namespace Dalretro.Audio
 
 			if (wfx.wFormatTag == PcmFormatTag)
 			{
-				SplitPcmStereo(dataStereo, (int)wfx.wBitsPerSample, ref leftData, ref rightData);
+				SplitPcmStereo(dataStereo, wfx.wBitsPerSample, ref leftData, ref rightData);
 				formatMono = GetFormatWithNewChannels(formatStereo, 1);
 			}
 			else
@@ -2153,11 +2148,10 @@ namespace Dalretro.Audio
 				byte[] temporyLeft = null;
 				byte[] temporyRight = null;
 
-				SplitPcmStereo(data, (int)wfx1.wBitsPerSample, ref temporyLeft, ref temporyRight);
+				SplitPcmStereo(data, wfx1.wBitsPerSample, ref temporyLeft, ref temporyRight);
 
 				IntPtr temporyMonoFormat = GetFormatWithNewChannels(pcmStereo, 1);
 				formatMono = GetCompatibleFormat(temporyMonoFormat, wfx.wFormatTag);
-				WaveFormat wfx2 = GetWaveFormat(formatMono);
 				leftData = Convert(temporyMonoFormat, formatMono, temporyLeft, false);
 				rightData = Convert(temporyMonoFormat, formatMono, temporyRight, false);
 			}
