@@ -107,7 +107,7 @@ namespace Dalretro.Audio
 		/// </summary>
 		public const short ImaAdpcmFormatTag = 17;
 
-		private const short WaveFormatExtensibleTag = -2;
+		internal const short WaveFormatExtensibleTag = -2;
 
 		private const int ACM_FORMATENUMF_WFORMATTAG = 0x10000;
 		private const int ACM_FORMATENUMF_NCHANNELS = 0x20000;

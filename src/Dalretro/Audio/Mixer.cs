@@ -45,7 +45,7 @@ namespace Dalretro.Audio
             try
             {
                 WaveFormat wf = new WaveFormat();
-                wf.wFormatTag = 1;
+                wf.wFormatTag = AudioCompressionManager.PcmFormatTag;
                 wf.nChannels = 1;
                 wf.nSamplesPerSec = 8000;
                 wf.wBitsPerSample = 8;

@@ -206,13 +206,13 @@ namespace Dalretro.Audio
         {
             WaveFormat wf = AudioCompressionManager.GetWaveFormat(format);
 
-            this.useAcm = convertToPcm && (wf.wFormatTag != 1 &&
-                wf.wFormatTag != -2);
+            this.useAcm = convertToPcm && (wf.wFormatTag != AudioCompressionManager.PcmFormatTag &&
+                wf.wFormatTag != AudioCompressionManager.WaveFormatExtensibleTag);
 
             this.sourceFormat = format;
 
             this.format = (!this.useAcm) ? format :
-                AudioCompressionManager.GetCompatibleFormat(this.sourceFormat, 1);
+                AudioCompressionManager.GetCompatibleFormat(this.sourceFormat, AudioCompressionManager.PcmFormatTag);
 
             if (this.useAcm)
                 converter = new AcmConverter(this.sourceFormat, this.format, false);

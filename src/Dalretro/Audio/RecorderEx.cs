@@ -244,7 +244,7 @@ namespace Dalretro.Audio
 
 				WaveFormat waveFormat = AudioCompressionManager.GetWaveFormat (pFormat);
 
-				this.needConvert = waveFormat.wFormatTag != 1 && waveFormat.wFormatTag != -2;
+				this.needConvert = waveFormat.wFormatTag != AudioCompressionManager.PcmFormatTag && waveFormat.wFormatTag != AudioCompressionManager.WaveFormatExtensibleTag;
 				if (this.needConvert)
 					this.compatibleFormat = AudioCompressionManager.GetCompatibleFormat(pFormat, AudioCompressionManager.PcmFormatTag);
 			}
