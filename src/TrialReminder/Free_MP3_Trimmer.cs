@@ -136,33 +136,27 @@ namespace Conversion
 
 		internal static int ComputeBufferSize(System.IntPtr format, bool autoSizeBuffer, int bufferSize)
 		{
-			bool e = autoSizeBuffer;
-			int g;
-			if (!e)
+			int size;
+			if (!autoSizeBuffer)
 			{
-				g = bufferSize;
+				size = bufferSize;
 			}
 			else
 			{
-				Dalretro.Audio.WaveFormat h = Dalretro.Audio.AudioCompressionManager.GetWaveFormat(format);
-				g = h.nAvgBytesPerSec / 2;
-				g /= h.nBlockAlign;
-				g *= h.nBlockAlign;
-				e = (g < DefaultBufferSize) && (h.wFormatTag == 85);
-				if (e)
+				Dalretro.Audio.WaveFormat waveFormat = Dalretro.Audio.AudioCompressionManager.GetWaveFormat(format);
+				size = waveFormat.nAvgBytesPerSec / 2;
+				size /= waveFormat.nBlockAlign;
+				size *= waveFormat.nBlockAlign;
+				if ((size < DefaultBufferSize) && (waveFormat.wFormatTag == Dalretro.Audio.AudioCompressionManager.MpegLayer3FormatTag))
 				{
-					g = DefaultBufferSize;
+					size = DefaultBufferSize;
 				}
-				else
+				else if (waveFormat.wFormatTag == 353)
 				{
-					e = (h.wFormatTag == 353);
-					if (e)
-					{
-						g *= 4;
-					}
+					size *= 4;
 				}
 			}
-			return g;
+			return size;
 		}
 
 	}//class ConversionConstants
@@ -182,9 +176,9 @@ namespace WaveInMessages
 
 		internal WaveInWindow()
 		{
-			System.Windows.Forms.CreateParams e = new System.Windows.Forms.CreateParams();
-			e.Caption = string.Empty;
-			CreateHandle(e);
+			System.Windows.Forms.CreateParams cp = new System.Windows.Forms.CreateParams();
+			cp.Caption = string.Empty;
+			CreateHandle(cp);
 		}
 
 		public event System.EventHandler Open
@@ -387,9 +381,9 @@ namespace WaveOutMessages
 
 		internal WaveOutWindow()
 		{
-			System.Windows.Forms.CreateParams e = new System.Windows.Forms.CreateParams();
-			e.Caption = string.Empty;
-			CreateHandle(e);
+			System.Windows.Forms.CreateParams cp = new System.Windows.Forms.CreateParams();
+			cp.Caption = string.Empty;
+			CreateHandle(cp);
 		}
 
 		public event System.EventHandler Opened
@@ -508,19 +502,17 @@ namespace Dalretro.Audio
 
 		public AcmConverter(System.IntPtr oldFormat, System.IntPtr newFormat, bool fastConversion)
 		{
-			int num = fastConversion ? 0 : 4;
-			System.IntPtr acmDriver = System.IntPtr.Zero;
-			int reserved = 0;
-			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamOpen(ref this.streamHandle, reserved, oldFormat, newFormat, acmDriver, null, System.IntPtr.Zero, num), "It is not succeeded to open the stream of conversion of data");
+			int flags = fastConversion ? 0 : 4;
+			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamOpen(ref this.streamHandle, 0, oldFormat, newFormat, System.IntPtr.Zero, null, System.IntPtr.Zero, flags), Conversion.ConversionConstants.StreamOpenFailedMessage);
 		}
 
 		private void AllocateBuffers(int maxSourceSize)
 		{
-			int num = 0;
-			Dalretro.Audio.AcmInterop.acmStreamSize(this.streamHandle, maxSourceSize, ref num, 0);
+			int destSize = 0;
+			Dalretro.Audio.AcmInterop.acmStreamSize(this.streamHandle, maxSourceSize, ref destSize, 0);
 			System.IntPtr src = System.Runtime.InteropServices.Marshal.AllocHGlobal(maxSourceSize);
 			this.FreeBuffers();
-			this.PrepareHeader(maxSourceSize, num, src);
+			this.PrepareHeader(maxSourceSize, destSize, src);
 		}
 
 		private void FreeBuffers()
@@ -536,37 +528,26 @@ namespace Dalretro.Audio
 
 		public byte[] Convert(byte[] data)
 		{
-			Dalretro.Audio.AcmInterop.AcmStreamConvertFlag convertFlags = 0;
-			return this.ConvertData(data, convertFlags);
+			return this.ConvertData(data, 0);
 		}
 
 		private byte[] ConvertData(byte[] data, Dalretro.Audio.AcmInterop.AcmStreamConvertFlag flags)
 		{
-			bool flag = data.Length > this.bufferSize;
-			if (flag)
+			if (data.Length > this.bufferSize)
 			{
 				this.bufferSize = ((data.Length < Conversion.ConversionConstants.DefaultBufferSize) ? Conversion.ConversionConstants.DefaultBufferSize : data.Length);
 				this.AllocateBuffers(this.bufferSize);
 			}
-			byte[] result;
-			try
+			System.Runtime.InteropServices.Marshal.Copy(data, 0, this.streamHeader.pbSrc, data.Length);
+			this.streamHeader.cbSrcLength = data.Length;
+			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamConvert(this.streamHandle, ref this.streamHeader, (int)flags), StringDecoder.Decode(string.Empty));
+			if ((this.streamHeader.fdwStatus & 0x10000) != 0x10000)
 			{
-				System.Runtime.InteropServices.Marshal.Copy(data, 0, this.streamHeader.pbSrc, data.Length);
-				this.streamHeader.cbSrcLength = data.Length;
-				Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamConvert(this.streamHandle, ref this.streamHeader, (int)flags), StringDecoder.Decode(string.Empty));
-				flag = ((this.streamHeader.fdwStatus & 0x10000) == 0x10000);
-				if (!flag)
-				{
-					throw new AudioException(StringDecoder.Decode(string.Empty));
-				}
-				byte[] array = new byte[this.streamHeader.cbDstLengthUsed];
-				System.Runtime.InteropServices.Marshal.Copy(this.streamHeader.pbDst, array, 0, this.streamHeader.cbDstLengthUsed);
-				result = array;
+				throw new AudioException(StringDecoder.Decode(string.Empty));
 			}
-			finally
-			{
-			}
-			return result;
+			byte[] array = new byte[this.streamHeader.cbDstLengthUsed];
+			System.Runtime.InteropServices.Marshal.Copy(this.streamHeader.pbDst, array, 0, this.streamHeader.cbDstLengthUsed);
+			return array;
 		}
 
 		private void PrepareHeader(int SourceSize, int DestSize, System.IntPtr src)
@@ -576,8 +557,7 @@ namespace Dalretro.Audio
 			this.streamHeader.cbStruct = Conversion.ConversionConstants.AcmStreamHeaderSize;
 			this.streamHeader.pbSrc = src;
 			this.streamHeader.cbSrcLength = SourceSize;
-			System.IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(DestSize);
-			this.streamHeader.pbDst = intPtr;
+			this.streamHeader.pbDst = System.Runtime.InteropServices.Marshal.AllocHGlobal(DestSize);
 			this.streamHeader.cbDstLength = DestSize;
 			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamPrepareHeader(this.streamHandle, ref this.streamHeader, 0), StringDecoder.Decode(string.Empty));
 		}
