@@ -18,7 +18,7 @@ namespace Dalretro.Audio
         private const int MMIOM_CLOSE = 4;
         private const int MMSYSERR_NOERROR = 0;
 
-        int _mmioProc = 0;
+        int _aviFile = 0;
         MmioApi.MMIOProc callBackInstance;
         IntPtr _pAVIStream;
         IntPtr _ptrFormat;
@@ -36,7 +36,7 @@ namespace Dalretro.Audio
             AcmInterop.AVIFileInit();
 
             string fileName = "test.MEY+";
-            int openErr = AcmInterop.AVIFileOpen(ref _mmioProc, fileName, 0, 0);
+            int openErr = AcmInterop.AVIFileOpen(ref _aviFile, fileName, 0, 0);
 
             if (openErr != 0)
             {
@@ -45,7 +45,7 @@ namespace Dalretro.Audio
                 throw new AviReaderException("Can not open AVI stream");
             }
 
-            openErr = AcmInterop.AVIFileGetStream(_mmioProc, out _pAVIStream, AcmInterop.streamtypeAUDIO, 0);
+            openErr = AcmInterop.AVIFileGetStream(_aviFile, out _pAVIStream, AcmInterop.streamtypeAUDIO, 0);
 
             _audioExists = openErr == 0;
 
@@ -69,13 +69,13 @@ namespace Dalretro.Audio
                 case MMIOM_SEEK:
                     switch (lParam2)
                     {
-                        case 0:
+                        case MmioApi.SeekSet:
                             lpMMIOInfo.lDiskOffset = lParam1;
                             break;
-                        case 1:
+                        case MmioApi.SeekCurrent:
                             lpMMIOInfo.lDiskOffset += lParam1;
                             break;
-                        case 2:
+                        case MmioApi.SeekEnd:
                             lpMMIOInfo.lDiskOffset = (int)this.BaseStream.Length + lParam1;
                             break;
                     }
@@ -211,9 +211,7 @@ namespace Dalretro.Audio
             if (!_audioExists) return 0;
 
             int len = this.GetLength();
-            int res = AcmInterop.AVIStreamSampleToTime(_pAVIStream, len);
-
-            return res;
+            return AcmInterop.AVIStreamSampleToTime(_pAVIStream, len);
         }
         /// <summary>
         /// Gets the length of the audio data in bytes.
@@ -223,22 +221,19 @@ namespace Dalretro.Audio
         {
             if (!_audioExists) return 0;
 
-            int res = this.GetSampleSize()*this.GetLength();
-
-            return res;
+            return this.GetSampleSize()*this.GetLength();
         }
         private int GetLength()
         {
             if (!_audioExists) return 0;
 
-            int len = AcmInterop.AVIStreamLength(_pAVIStream);
-            return len;
+            return AcmInterop.AVIStreamLength(_pAVIStream);
         }
         public override void Close()
         {
             if (_audioExists)
                 AcmInterop.AVIStreamRelease(_pAVIStream);
-            AcmInterop.AVIFileRelease(_mmioProc);
+            AcmInterop.AVIFileRelease(_aviFile);
             AcmInterop.AVIFileExit();
             //You must uninstall the IoProc by calling the mmioInstallIOProc function with the IoProc and NULL specified as the parameters
             MmioApi.MmioInstallIOProc(MmioApi.MmioStringToFourcc("MEY ", 16u), null, 0x20000);
