@@ -34,7 +34,7 @@ namespace Dalretro.Audio
 
 		// The headers stay at one address while the device holds them, until it is closed.
 		private AcmInterop.WaveHdr[] headers = new AcmInterop.WaveHdr[3];
-		private GCHandle hBuffer1;
+		private GCHandle hHeaders;
 		private ref AcmInterop.WaveHdr pHdr1 { get { return ref headers[0]; } }
 
 		private ref AcmInterop.WaveHdr pHdr2 { get { return ref headers[1]; } }
@@ -43,7 +43,7 @@ namespace Dalretro.Audio
 
 		private int buffersize;
 
-		private GCHandle hHeader1, hHeader2, hHeader3;
+		private GCHandle hBuffer1, hBuffer2, hBuffer3;
 		private GCHandle dwUser;
 		private int deviceHandle;
 
@@ -127,8 +127,7 @@ namespace Dalretro.Audio
 			{
 				WaveFormat format = AudioCompressionManager.GetWaveFormat (needConvert ?
 					this.compatibleFormat : pFormat);
-				long res = pTime.ms * 1000L / format.nAvgBytesPerSec;
-				return res;
+				return pTime.ms * 1000L / format.nAvgBytesPerSec;
 			}
 		}
 
@@ -140,9 +139,7 @@ namespace Dalretro.Audio
 		{
 			get 
 			{ 
-				int WavInDevices = AcmInterop.waveInGetNumDevs();
-
-				return WavInDevices;	
+				return AcmInterop.waveInGetNumDevs();
 			}
 		}
 
@@ -153,9 +150,9 @@ namespace Dalretro.Audio
 		/// <returns>The audio device name.</returns>
 		public static string GetRecorderName(int index)
 		{
-			AcmInterop.WaveInCaps lpCaps2 = new AcmInterop.WaveInCaps();
-			AcmInterop.waveInGetDevCaps(index, ref lpCaps2, Conversion.ConversionConstants.WaveInCapsSize);
-			return lpCaps2.szPname;
+			AcmInterop.WaveInCaps lpCaps = new AcmInterop.WaveInCaps();
+			AcmInterop.waveInGetDevCaps(index, ref lpCaps, Conversion.ConversionConstants.WaveInCapsSize);
+			return lpCaps.szPname;
 		}
 
 		/// <summary>
@@ -186,12 +183,12 @@ namespace Dalretro.Audio
 			this.state = DeviceState.Closed;
 
 			// The device that StopRecord closed has handed back its buffers: their data has been received.
-			if (isClosed && hBuffer1.IsAllocated)
+			if (isClosed && hHeaders.IsAllocated)
 			{
+				hHeaders.Free();
 				hBuffer1.Free();
-				hHeader1.Free();
-				hHeader2.Free();
-				hHeader3.Free();
+				hBuffer2.Free();
+				hBuffer3.Free();
 				if (acmInput != null)
 					acmInput.Close();
 				acmInput = null;
@@ -411,7 +408,7 @@ namespace Dalretro.Audio
 				{
 					waveInEvent = new WaveInMessages.WaveInWindow();
 					waveInEvent.Close += new EventHandler(waveInEvent_Close);
-					waveInEvent.Open += new EventHandler(WaveInEventCallback);
+					waveInEvent.Open += new EventHandler(waveInEvent_Open);
 					waveInEvent.Data += new AcmInterop.HeaderEventHandler (waveInEvent_Data);
 
 					int mode = (this.recorderId == WAVE_MAPPER) ? CALLBACK_WINDOW : 
@@ -425,31 +422,31 @@ namespace Dalretro.Audio
 				// 
 				// Buffers configuration
 				// 
-				if (hBuffer1.IsAllocated) // the close of the last recording is still on its way
+				if (hHeaders.IsAllocated) // the close of the last recording is still on its way
 				{
-					hHeader1.Free();
-					hHeader2.Free();
-					hHeader3.Free();
+					hBuffer1.Free();
+					hBuffer2.Free();
+					hBuffer3.Free();
 				}
 				else
-					hBuffer1 = GCHandle.Alloc(headers,GCHandleType.Pinned);
-				hHeader1 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
-				hHeader2 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
-				hHeader3 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
+					hHeaders = GCHandle.Alloc(headers,GCHandleType.Pinned);
+				hBuffer1 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
+				hBuffer2 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
+				hBuffer3 = GCHandle.Alloc(new byte[buffersize], GCHandleType.Pinned);
 
 				this.OnOpen();
 
-				pHdr1.lpData = hHeader1.AddrOfPinnedObject();
+				pHdr1.lpData = hBuffer1.AddrOfPinnedObject();
 				pHdr1.dwBufferLength = buffersize;
 				pHdr1.dwUser = IntPtr.Zero;
 				pHdr1.dwFlags = 0;
 
-				pHdr2.lpData = hHeader2.AddrOfPinnedObject();
+				pHdr2.lpData = hBuffer2.AddrOfPinnedObject();
 				pHdr2.dwBufferLength = buffersize;
 				pHdr2.dwUser = IntPtr.Zero;
 				pHdr2.dwFlags = 0;
 
-				pHdr3.lpData = hHeader3.AddrOfPinnedObject();
+				pHdr3.lpData = hBuffer3.AddrOfPinnedObject();
 				pHdr3.dwBufferLength = buffersize;
 				pHdr3.dwUser = IntPtr.Zero;
 				pHdr3.dwFlags = 0;
@@ -505,7 +502,7 @@ namespace Dalretro.Audio
 		// 
 		private void ReceiveHeader (ref AcmInterop.WaveHdr header)
 		{
-			int length = (int) header.dwBytesRecorded;
+			int length = header.dwBytesRecorded;
 			if (length > 0)
 			{
 				byte [] data = new byte [length];
@@ -516,7 +513,7 @@ namespace Dalretro.Audio
 			}
 		}
 
-		private void WaveInEventCallback(object sender, EventArgs e)
+		private void waveInEvent_Open(object sender, EventArgs e)
 		{
 		}
 
