@@ -13,17 +13,17 @@ namespace Dalretro.Audio
 
         public int Minimum
         {
-            get { return (int)this.mixerControl.Bounds.dwMinimum; }
+            get { return this.mixerControl.Bounds.dwMinimum; }
         }
 
         public int Maximum
         {
-            get { return (int)this.mixerControl.Bounds.dwMaximum; }
+            get { return this.mixerControl.Bounds.dwMaximum; }
         }
 
         public int Steps
         {
-            get { return (int)this.mixerControl.Metrics.cSteps; }
+            get { return this.mixerControl.Metrics.cSteps; }
         }
 
         public int[] Values
@@ -32,14 +32,14 @@ namespace Dalretro.Audio
             {
                 int channels = (this.MixerLine.Channels == 2) ? 2 : 1;
                 AcmInterop.MIXERCONTROLDETAILS d = GetMixerControlDetails(channels);
-                int gcdv_err = AcmInterop.mixerGetControlDetails(MixerID, ref d, MIXER_GETCONTROLDETAILSF_VALUE);
+                int err = AcmInterop.mixerGetControlDetails(MixerID, ref d, MIXER_GETCONTROLDETAILSF_VALUE);
                 int[] res = new int[channels];
                 for (int i = 0; i < channels; i++)
                 {
-                    res[i] = Marshal.ReadInt32((IntPtr)d.paDetails, i * 4);
+                    res[i] = Marshal.ReadInt32(d.paDetails, i * 4);
                 }
                 Marshal.FreeHGlobal(d.paDetails);
-                Mixer.ThrowIfError(gcdv_err);
+                Mixer.ThrowIfError(err);
                 return res;
             }
             set

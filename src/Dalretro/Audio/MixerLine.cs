@@ -24,14 +24,14 @@ namespace Dalretro.Audio
         {
             get
             {
-                return (int)mxl.cChannels;
+                return mxl.cChannels;
             }
         }
         public int MixerLineID
         {
             get
             {
-                return (int)mxl.dwLineID;
+                return mxl.dwLineID;
             }
         }
         public string Name
@@ -89,7 +89,7 @@ namespace Dalretro.Audio
                     this.mixerControls = new MixerControl[mxl.cControls];
                     if (mxl.cControls > 0)
                     {
-                        IntPtr pmxctrl = (IntPtr)IntPtr.Zero;
+                        IntPtr pmxctrl = IntPtr.Zero;
                         try
                         {
                             AcmInterop.MIXERLINECONTROLS mlc = new AcmInterop.MIXERLINECONTROLS();
@@ -103,7 +103,7 @@ namespace Dalretro.Audio
                             Mixer.ThrowIfError(AcmInterop.mixerGetLineControls(mixerID, ref mlc, MIXER_GETLINECONTROLSF_ALL));
                             for (int i = 0; i < mxl.cControls; i++)
                             {
-                                AcmInterop.MIXERCONTROL mc = (AcmInterop.MIXERCONTROL)Marshal.PtrToStructure((IntPtr)((IntPtr)pmxctrl + (i * cbmxctrl)), ConversionConstants.MixerControlType);
+                                AcmInterop.MIXERCONTROL mc = (AcmInterop.MIXERCONTROL)Marshal.PtrToStructure(pmxctrl + (i * cbmxctrl), ConversionConstants.MixerControlType);
                                 MixerControl mlctrl = this.CreateMixerControl(mc);
                                 this.mixerControls[i] = mlctrl;
 

@@ -55,7 +55,7 @@ namespace Dalretro.Audio
         private AcmInterop.MIXERCONTROLDETAILS GetListTextDetails()
         {
             AcmInterop.MIXERCONTROLDETAILS details = GetMixerControlDetailsList();
-            int err = AcmInterop.mixerGetControlDetails(MixerID,
+            AcmInterop.mixerGetControlDetails(MixerID,
                 ref details,
                 MIXER_GETCONTROLDETAILSF_LISTTEXT);
             return details;
@@ -71,7 +71,7 @@ namespace Dalretro.Audio
                 {
 
                     AcmInterop.MIXERCONTROLDETAILS_LISTTEXT listTxt = (AcmInterop.MIXERCONTROLDETAILS_LISTTEXT)
-                        Marshal.PtrToStructure((IntPtr)((IntPtr)details.paDetails + (i * (int)details.cbDetails)), typeof(AcmInterop.MIXERCONTROLDETAILS_LISTTEXT));
+                        Marshal.PtrToStructure(details.paDetails + (i * (int)details.cbDetails), typeof(AcmInterop.MIXERCONTROLDETAILS_LISTTEXT));
                     listTxts[i] = listTxt;
                 }
                 Marshal.FreeHGlobal(details.paDetails);
