@@ -153,7 +153,7 @@ namespace Dalretro.Audio
 		private AcmInterop.acmFormatEnumCallback acmFormatEnumCallbackProc;
 		private AcmInterop.acmFormatTagEnumCallback acmFormatTagEnumCallbackProc;
 
-		private static Hashtable mp3FormatsInHex = CreateHashtable();
+		private static Hashtable mp3Formats = CreateHashtable();
 
 		static AudioCompressionManager()
 		{
@@ -1014,7 +1014,7 @@ namespace Dalretro.Audio
 				short channels = (short)formats[i, 0];
 				short kbps = (short)formats[i, 1];
 				int samplesPerSec = formats[i, 2];
-				hash[Create(channels, kbps, samplesPerSec)] = CreateMp3FormatBytes(channels, kbps, samplesPerSec,
+				hash[CreateMp3WaveFormat(channels, kbps, samplesPerSec)] = CreateMp3FormatBytes(channels, kbps, samplesPerSec,
 					formats[i, 3], formats[i, 4], formats[i, 5], formats[i, 6]);
 			}
 
@@ -1046,7 +1046,7 @@ namespace Dalretro.Audio
 				buffer[offset + i] = (byte)(value >> (8 * i));
 		}
 
-		private static WaveFormat Create(short channels, short kbps, int samplesPerSec)
+		private static WaveFormat CreateMp3WaveFormat(short channels, short kbps, int samplesPerSec)
 		{
 			WaveFormat wfx = new WaveFormat();
 			wfx.nAvgBytesPerSec = 125 * kbps;
@@ -1064,8 +1064,8 @@ namespace Dalretro.Audio
 		/// <param name="samplesPerSec">Sample rate, for example 44100.</param>
 		public static IntPtr GetMp3Format(short channels, short kbps, int samplesPerSec)
 		{
-			WaveFormat wfx = Create(channels, kbps, samplesPerSec);
-			byte[] format = (byte[])mp3FormatsInHex[wfx];
+			WaveFormat wfx = CreateMp3WaveFormat(channels, kbps, samplesPerSec);
+			byte[] format = (byte[])mp3Formats[wfx];
 			return format == null ? IntPtr.Zero : CreateFormat(format); 
 		}
 

@@ -354,12 +354,12 @@ namespace Dalretro.Audio
 
             WaveFormat wf = AudioCompressionManager.GetWaveFormat(format);
 
-            byte[] mixer =
+            byte[] mixed =
                 AudioCompressionManager.
                 MixBuffers(wf.wBitsPerSample == 8, temp);
 
             lock (que)
-                que.Enqueue(mixer);
+                que.Enqueue(mixed);
 
             SendDataInQue();
         }
