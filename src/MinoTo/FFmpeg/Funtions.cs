@@ -34,10 +34,10 @@ namespace MinoTo.FFmpeg
             {
                 if (timestring.Contains("bitrate"))
                 {
-                    int a = timestring.IndexOf("time=");
-                    int b = timestring.IndexOf("bitrate=");
+                    int timeIndex = timestring.IndexOf("time=");
+                    int bitrateIndex = timestring.IndexOf("bitrate=");
                     // The 5 skips the length of "time=", leaving only the text up to "bitrate=".
-                    currenttime = timestring.Substring(a + 5, b - (a + 5));
+                    currenttime = timestring.Substring(timeIndex + 5, bitrateIndex - (timeIndex + 5));
                 }
 
             }
