@@ -502,7 +502,7 @@ namespace Dalretro.Audio
 
 		public AcmConverter(System.IntPtr oldFormat, System.IntPtr newFormat, bool fastConversion)
 		{
-			int flags = fastConversion ? 0 : 4;
+			int flags = fastConversion ? 0 : AudioCompressionManager.ACM_STREAMOPENF_NONREALTIME;
 			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamOpen(ref this.streamHandle, 0, oldFormat, newFormat, System.IntPtr.Zero, null, System.IntPtr.Zero, flags), Conversion.ConversionConstants.StreamOpenFailedMessage);
 		}
 
@@ -541,7 +541,7 @@ namespace Dalretro.Audio
 			System.Runtime.InteropServices.Marshal.Copy(data, 0, this.streamHeader.pbSrc, data.Length);
 			this.streamHeader.cbSrcLength = data.Length;
 			Conversion.ConversionConstants.ThrowIfError(Dalretro.Audio.AcmInterop.acmStreamConvert(this.streamHandle, ref this.streamHeader, (int)flags), StringDecoder.Decode(string.Empty));
-			if ((this.streamHeader.fdwStatus & 0x10000) != 0x10000)
+			if ((this.streamHeader.fdwStatus & AudioCompressionManager.ACMSTREAMHEADER_STATUSF_DONE) != AudioCompressionManager.ACMSTREAMHEADER_STATUSF_DONE)
 			{
 				throw new AudioException(StringDecoder.Decode(string.Empty));
 			}

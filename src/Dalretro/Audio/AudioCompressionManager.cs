@@ -117,12 +117,12 @@ namespace Dalretro.Audio
 		private const int ACM_FORMATENUMF_INPUT = 0x800000;
 		private const int ACM_FORMATSUGGESTF_WFORMATTAG = 0x10000;
 		private const int ACM_FORMATSUGGESTF_NCHANNELS = 0x20000;
-		private const int ACM_STREAMOPENF_NONREALTIME = 4;
+		internal const int ACM_STREAMOPENF_NONREALTIME = 4;
 		private const int ACM_STREAMSIZEF_SOURCE = 0;
 		private const int ACM_STREAMCONVERTF_BLOCKALIGN = 4;
 		private const int ACM_STREAMCONVERTF_START = 0x10;
 		private const int ACM_STREAMCONVERTF_END = 0x20;
-		private const int ACMSTREAMHEADER_STATUSF_DONE = 0x10000;
+		internal const int ACMSTREAMHEADER_STATUSF_DONE = 0x10000;
 		private const int ACM_FORMATDETAILSF_FORMAT = 1;
 		private const int ACM_FORMATTAGDETAILSF_FORMATTAG = 1;
 
